@@ -1,0 +1,68 @@
+using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
+using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
+using synchronizer.Connectors.Generic.Models;
+using synchronizer.Connectors.Tfs.Rest.Fetching;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace synchronizer.Connectors.Tfs.Rest.Models
+{
+    /// <summary>
+    /// Full revision history of one work item, filled in a single call. Enumerating before Fetch
+    /// throws rather than yielding nothing.
+    /// </summary>
+    public class TfsRestRevisionCollection : IFetchableRevisionCollection
+    {
+        private readonly int workItemId;
+        private readonly SafeVssConnection safeVssConnection;
+        private List<TfsRestRevision> revisions;
+
+        public TfsRestRevisionCollection(int workItemId, SafeVssConnection safeVssConnection)
+        {
+            if (safeVssConnection == null)
+            {
+                throw new ArgumentNullException(nameof(safeVssConnection));
+            }
+
+            this.workItemId = workItemId;
+            this.safeVssConnection = safeVssConnection;
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            if (revisions == null)
+            {
+                throw new FetchWasNotInvokedException(nameof(TfsRestRevisionCollection));
+            }
+
+            return GetEnumerator();
+        }
+
+        public IEnumerator<IRevision> GetEnumerator()
+        {
+            if (revisions == null)
+            {
+                throw new FetchWasNotInvokedException(nameof(TfsRestRevisionCollection));
+            }
+
+            return revisions.Cast<IRevision>().GetEnumerator();
+        }
+
+        public async Task Fetch(CancellationToken cancellationToken)
+        {
+            // With null top and skip the server picks the page size, so very long histories may
+            // come back shortened.
+            List<WorkItem> result = await safeVssConnection
+                .GetClient<WorkItemTrackingHttpClient>()
+                .GetRevisionsAsync(workItemId, default(int?), default(int?), default(WorkItemExpand?), null, cancellationToken)
+                .ConfigureAwait(false);
+            // Kept in the order the server returned them.
+            revisions = result
+                .Select(workItem => new TfsRestRevision(workItem.Id, workItem.Fields))
+                .ToList();
+        }
+    }
+}

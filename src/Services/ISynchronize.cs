@@ -1,0 +1,13 @@
+using System.Threading;
+using synchronizer.Tfs4jira2.Synchronization;
+
+namespace synchronizer.Services
+{
+    /// <summary>
+    /// Entry point for running synchronization over one context.
+    /// </summary>
+    public interface ISynchronize
+    {
+        void Synchronize(SynchronizationContext context, CancellationToken cancellationToken);
+    }
+}
