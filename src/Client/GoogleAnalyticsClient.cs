@@ -7,7 +7,7 @@ namespace synchronizer.Client
 
     using Helpers;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     using synchronizer.Context;
 

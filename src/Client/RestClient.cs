@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using synchronizer.Exceptions;

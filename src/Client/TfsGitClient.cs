@@ -10,7 +10,7 @@ namespace synchronizer.Client
 
     using log4net;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     using Models.Git;
 

@@ -29,7 +29,7 @@ namespace synchronizer.Controllers
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(CheckinsController));
 
-        [Microsoft.Practices.Unity.Dependency]
+        [global::Unity.Dependency]
         public TfsGitClient TfsGitClient { get; set; }
 
         public CheckinsController(ICheckinsScanningService checkinsScanningService, ICryptoService cryptoService, ISyncProfileService syncProfileService, IApplicationSettingsService applicationSettingsService, ITfsService tfsService)

@@ -10,7 +10,7 @@ using System.Net.Http.Headers;
 using System.Web.Http;
 using System.Web.Mvc;
 using log4net.Core;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Security;
 using synchronizer.Services;
 

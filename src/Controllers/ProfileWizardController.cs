@@ -4,7 +4,7 @@ using synchronizer.Domain.Entity;
 using synchronizer.Security;
 using synchronizer.Services;
 using synchronizer.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace synchronizer.Controllers
 {

@@ -11,7 +11,7 @@ using synchronizer.Services;
 using synchronizer.Tfs4jira2.Models;
 using synchronizer.Tfs4jira2.Services;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace synchronizer.Controllers
 {

@@ -6,7 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
-using Microsoft.Practices.Unity;
+using Unity;
 using Newtonsoft.Json.Linq;
 using synchronizer.Connectors;
 using synchronizer.Connectors.Generic.Models;

@@ -13,6 +13,7 @@ using synchronizer.Tfs4jira2.Synchronization.Model;
 using LanguageExt;
 using Newtonsoft.Json.Linq;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Mapping
 {

@@ -30,7 +30,7 @@ using synchronizer.Connectors.Generic.Models;
 using synchronizer.Models.Git;
 using synchronizer.Tfs4jira2.Synchronization.Caster;
 using Microsoft.VisualStudio.Services.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Services.Checkins;
 
 namespace synchronizer.Services

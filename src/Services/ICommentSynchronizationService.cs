@@ -2,6 +2,7 @@ using System.Threading;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Synchronization.Model;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

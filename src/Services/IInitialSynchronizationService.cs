@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

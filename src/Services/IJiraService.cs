@@ -6,6 +6,7 @@ using synchronizer.Tfs4jira2.Synchronization;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

@@ -4,6 +4,7 @@ using synchronizer.Domain.Entity;
 using synchronizer.Tfs4jira2.Synchronization;
 using System.Threading;
 using System.Threading.Tasks;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

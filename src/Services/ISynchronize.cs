@@ -1,5 +1,6 @@
 using System.Threading;
 using synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

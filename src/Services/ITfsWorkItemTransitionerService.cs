@@ -5,6 +5,7 @@ using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Synchronization.Sources;
 using System.Collections.Generic;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

@@ -17,7 +17,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Net;
 using LanguageExt.UnsafeValueAccess;
 using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;

@@ -18,7 +18,7 @@ using synchronizer.Services.Analytics;
 using synchronizer.Utils;
 using synchronizer.Helpers;
 using System.Web;
-using Microsoft.Practices.Unity;
+using Unity;
 using NodaTime;
 using synchronizer.Tfs4jira2.Synchronization;
 using System.Threading;

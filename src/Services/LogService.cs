@@ -6,7 +6,7 @@ using System.Xml;
 using log4net;
 using log4net.Core;
 using synchronizer.Tfs4jira2.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace synchronizer.Services
 {

@@ -5,6 +5,7 @@ using synchronizer.Tfs4jira2.Synchronization;
 using System;
 using System.Reactive.PlatformServices;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using TfsIdentityCaster = synchronizer.Mapping.TfsIdentityCaster;
 
 namespace synchronizer.Services

@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Db;
 using synchronizer.Domain.Entity;
 using synchronizer.Models;

@@ -10,6 +10,7 @@ using synchronizer.Domain.Entity;
 using synchronizer.Exceptions;
 using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Utils;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

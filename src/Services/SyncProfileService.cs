@@ -1,6 +1,6 @@
 using LanguageExt;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using Newtonsoft.Json.Linq;
 using synchronizer.Configuration.Attributes;
 using synchronizer.Configuration.Connections;

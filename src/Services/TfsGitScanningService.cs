@@ -30,7 +30,7 @@ namespace synchronizer.Services
         private const int COMMITS_PER_SCAN_LIMIT = 500;
         private const int CONCURRENT_TASKS = 4;
 
-        [Microsoft.Practices.Unity.Dependency]
+        [global::Unity.Dependency]
         public ITfsGitClient TfsGitClient { get; set; }
 
         public TfsGitScanResult ScanCommitsUpFromDate(TfsRepository tfsRepository, DateTime newerThan)

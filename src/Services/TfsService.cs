@@ -52,7 +52,7 @@ namespace synchronizer.Services
 
         public IInitialSyncLogService InitialSyncLogService { get; set; }
 
-        [Microsoft.Practices.Unity.Dependency]
+        [global::Unity.Dependency]
         public IRealtimeSynchronizationAnalyticsService RealtimeSynchronizationAnalyticsService { get; set; }
 
         public void configured()

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Services
 {

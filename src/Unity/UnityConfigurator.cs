@@ -1,7 +1,7 @@
 using System.Reactive.PlatformServices;
 using System.Web.Mvc;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Client;
 using synchronizer.Connectors.Tfs;
 using synchronizer.Services;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web.Http.Dependencies;
 using System.Web.Mvc;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace synchronizer.Unity
 {

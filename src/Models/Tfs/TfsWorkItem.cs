@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using log4net;
 using LanguageExt;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using synchronizer.Exceptions;
 using synchronizer.Tfs4jira2.Synchronization.RemoteLinks;

@@ -1,6 +1,6 @@
 using System;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Client;
 
 namespace synchronizer.Services.Analytics

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Client;
 using synchronizer.Domain.Entity;
 using synchronizer.Tfs4jira2.Services;

@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Client;
 using synchronizer.Connectors.Tfs;
 using synchronizer.Domain;

@@ -2,7 +2,6 @@ using System;
 using System.Data.Entity.Validation;
 using System.Linq;
 using LanguageExt;
-using Microsoft.Practices.ObjectBuilder2;
 using synchronizer.Db;
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Connectors.Tfs.Models;
 using synchronizer.Domain;
 using synchronizer.Tfs4jira2.Models;

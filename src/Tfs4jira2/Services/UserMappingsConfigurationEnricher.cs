@@ -1,4 +1,4 @@
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;
 using synchronizer.Tfs4jira2.Migrations.UserMappings;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;
 using synchronizer.Tfs4jira2.Repositories;

@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using Newtonsoft.Json.Linq;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Db;

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Generic.Models.Comments;
 using synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Connectors.Generic.Sinks
 {

@@ -1,6 +1,7 @@
 using System.Threading;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Connectors.Generic.Sources
 {

@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Converter;
 using synchronizer.Core.Models;
 using synchronizer.Domain;

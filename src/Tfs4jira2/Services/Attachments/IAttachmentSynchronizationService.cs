@@ -2,6 +2,7 @@ using synchronizer.Connectors.Generic.Models;
 using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Synchronization.Model;
 using System.Threading;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Tfs4jira2.Services.Attachments
 {

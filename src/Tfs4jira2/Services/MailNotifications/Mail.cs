@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Mail;
 using System.Reflection;
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
 using synchronizer.Domain.Entity;
 using synchronizer.Extensions;
 using synchronizer.Helpers;

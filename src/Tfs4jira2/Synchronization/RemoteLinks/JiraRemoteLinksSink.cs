@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using synchronizer.Domain;
 using synchronizer.Tfs4jira2.Services;
 using synchronizer.Tfs4jira2.Synchronization.Model;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 
 namespace synchronizer.Tfs4jira2.Synchronization.RemoteLinks
 {

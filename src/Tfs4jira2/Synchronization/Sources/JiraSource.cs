@@ -8,7 +8,7 @@ using synchronizer.Exceptions;
 using synchronizer.Tfs4jira2.Synchronization.Model;
 using synchronizer.Tfs4jira2.Services;
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using System;
 using System.Net;
 using synchronizer.Tfs4jira2.Exceptions;

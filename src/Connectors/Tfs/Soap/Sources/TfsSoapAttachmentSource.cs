@@ -6,6 +6,7 @@ using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Generic.Sources;
 using synchronizer.Connectors.Tfs.Soap.Models.Attachments;
 using synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace synchronizer.Connectors.Tfs.Soap.Sources
 {

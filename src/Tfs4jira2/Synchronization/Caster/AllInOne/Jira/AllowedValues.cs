@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Practices.ObjectBuilder2;
+using synchronizer.Extensions;
 using synchronizer.Domain.Entity;
 
 namespace synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
