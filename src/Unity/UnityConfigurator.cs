@@ -2,6 +2,7 @@ using System.Reactive.PlatformServices;
 using System.Web.Mvc;
 using log4net;
 using Unity;
+using Unity.Lifetime;
 using synchronizer.Client;
 using synchronizer.Connectors.Tfs;
 using synchronizer.Services;

@@ -12,7 +12,7 @@ using synchronizer.Services.Analytics;
 using synchronizer.Tfs4jira2.Configuration.Services;
 using synchronizer.Tfs4jira2.Exceptions;
 using synchronizer.Tfs4jira2.Models;
-using synchronizer.Tfs4jira2.Synchronization.Sources.JiraSource;
+using static synchronizer.Tfs4jira2.Synchronization.Sources.JiraSource;
 using static LanguageExt.Prelude;
 
 namespace synchronizer.Tfs4jira2.Controllers.Api
