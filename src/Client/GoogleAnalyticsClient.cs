@@ -7,7 +7,7 @@ namespace synchronizer.Client
 
     using Helpers;
 
-    using Unity;
+    using global::Unity;
 
     using synchronizer.Context;
 

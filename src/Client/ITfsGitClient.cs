@@ -10,7 +10,7 @@ namespace synchronizer.Client
         /// <summary>
         /// The date bounds are optional and can be null. By default pushesLimit sets no cap.
         /// </summary>
-        IEnumerable<Push> FetchPushesList(TfsRepository tfsRepository, DateTime? newerThan, DateTime? olderThan, int pushesLimit = int.MaxValue);
+        IEnumerable<Push> FetchPushesList(TfsRepository tfsRepository, DateTime? newerThan, DateTime? olderThan = null, int pushesLimit = int.MaxValue);
         IEnumerable<Commit> FetchPushCommits(TfsRepository tfsRepository, string pushId);
         Commit FetchCommitDetails(TfsRepository tfsRepository, string commitId);
         /// <summary>

@@ -10,7 +10,7 @@ namespace synchronizer.Client
 
     using log4net;
 
-    using Unity;
+    using global::Unity;
 
     using Models.Git;
 
@@ -40,7 +40,7 @@ namespace synchronizer.Client
         [Dependency]
         public IRestClient RestClient { get; set; }
 
-        public IEnumerable<Push> FetchPushesList(TfsRepository tfsRepository, DateTime? newerThan, DateTime? olderThan, int pushesLimit = int.MaxValue)
+        public IEnumerable<Push> FetchPushesList(TfsRepository tfsRepository, DateTime? newerThan, DateTime? olderThan = null, int pushesLimit = int.MaxValue)
         {
             this.UpdateRepositoryIdIfNotSet(tfsRepository);
             // An empty date leaves that end of the range open.

@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using LanguageExt;
-using synchronizer.Configuration;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Tfs.Models;
-using synchronizer.Connectors.TfsServiceModel;
 using synchronizer.Domain.Entity;
-using synchronizer.ExceptionHandling;
 using synchronizer.Mapping;
 using synchronizer.Models;
-using synchronizer.Services.HierarchySynchronization;
 
 namespace synchronizer.Domain
 {

@@ -128,7 +128,7 @@ namespace synchronizer.Mapping
             string fieldName,
             IItem wi,
             JiraValue currentJiraValue,
-            bool noDefault)
+            bool noDefault = false)
         {
             // A "defaultValue" mapping has no source field and always yields the configured
             // constant, even when the work item lacks fields.
@@ -159,7 +159,7 @@ namespace synchronizer.Mapping
             string fieldName,
             object value,
             JiraValue currentJiraValue,
-            bool noDefault)
+            bool noDefault = false)
         {
             var mapping = GetFieldMappingForJiraName(fieldMappings, fieldName);
             return GetJiraMappedValueFor(

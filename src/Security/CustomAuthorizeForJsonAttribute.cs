@@ -1,6 +1,5 @@
 using log4net;
 using synchronizer.Context;
-using synchronizer.DataAccess.Repositories;
 using System.Security.Cryptography;
 using System.Web;
 using System.Web.Http.Controllers;

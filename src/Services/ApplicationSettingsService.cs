@@ -1,4 +1,3 @@
-using synchronizer.Cryptography;
 using synchronizer.Domain;
 using System;
 

@@ -20,7 +20,6 @@ using synchronizer.Connectors;
 using synchronizer.Connectors.Tfs;
 using synchronizer.Connectors.Tfs.Models;
 using synchronizer.Connectors.Tfs.Sources;
-using synchronizer.Connectors.Tfs.Sources.WIT;
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;
 using synchronizer.Domain.scan;
@@ -1132,6 +1131,7 @@ namespace synchronizer.Services
                 .OrderByDescending(gitCommitIndexItem => gitCommitIndexItem.UpwardScanning)
                 .ThenBy(gitCommitIndexItem => gitCommitIndexItem.Id)
                 .Take(200)
+                .ToList()
                 .Select(gitCommitIndexItem =>
                 {
                     // Detached here, so that ScanOneGitCommit can attach each item to its own

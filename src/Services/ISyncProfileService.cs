@@ -1,6 +1,7 @@
 using synchronizer.Domain.Entity;
 using synchronizer.Domain;
 using synchronizer.Exceptions;
+using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -29,7 +29,7 @@ using synchronizer.Mapping;
 using TfsUser = Microsoft.TeamFoundation.WorkItemTracking.Client.User;
 using TfsWorkItem = Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItem;
 using SynchronizationContext = synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
-using synchronizer.Services.InitialSyncLogService;
+using static synchronizer.Services.InitialSyncLogService;
 namespace synchronizer.Services {
     public class JiraService : IJiraService, IConfigured {
 

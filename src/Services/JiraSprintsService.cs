@@ -184,7 +184,10 @@ namespace synchronizer.Services
             public enum Type
             {
                 SprintId,
-                SprintName
+                SprintName,
+                // Set by JiraSprintCaster; like SprintName, the value is matched by sprint name.
+                ACTIVE_SPRINTS,
+                ALL_SPRINTS
             }
         }
 

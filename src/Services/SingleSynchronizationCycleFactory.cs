@@ -1,8 +1,6 @@
 using System;
 using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Synchronization.SingleSynchronization;
-using JiraDependencies = synchronizer.Tfs4jira2.Synchronization.Sources.JiraSource.Dependencies;
-using TfsDependencies = synchronizer.Tfs4jira2.Synchronization.Sources.TfsSource.Dependencies;
 #pragma warning disable 1591
 
 namespace synchronizer.Services

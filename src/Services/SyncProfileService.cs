@@ -2,8 +2,6 @@ using LanguageExt;
 using log4net;
 using Unity;
 using Newtonsoft.Json.Linq;
-using synchronizer.Configuration.Attributes;
-using synchronizer.Configuration.Connections;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Tfs;
 using synchronizer.Db;

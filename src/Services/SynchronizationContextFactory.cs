@@ -1,7 +1,7 @@
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;
 using synchronizer.Tfs4jira2.Synchronization;
-using synchronizer.Tfs4jira2.Synchronization.Sources.JiraSource;
+using static synchronizer.Tfs4jira2.Synchronization.Sources.JiraSource;
 using System.Collections.Generic;
 
 namespace synchronizer.Services

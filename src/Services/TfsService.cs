@@ -32,7 +32,6 @@ using synchronizer.Tfs4jira2.Synchronization.Sources;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
 using static LanguageExt.Prelude;
-using synchronizer.Helpers.ExceptionsMessages;
 
 namespace synchronizer.Services
 {
@@ -560,6 +559,18 @@ namespace synchronizer.Services
             return versionControlServer
                 .QueryHistory(parameter)
                 .Select(changeset => new ChangesetWrapper(changeset));
+        }
+
+        /// <summary>
+        /// The area or iteration paths of the profile's project for a TreePath mapping, read with
+        /// the REST client of the given collection.
+        /// </summary>
+        public static List<ValueWithLabel> GetTreePathFieldAllowedValues(SyncProfile syncProfile, TfsTeamProjectCollection projectCollection, FieldMapping mapping)
+        {
+            var witClient = projectCollection.GetClient<Microsoft.TeamFoundation.WorkItemTracking.WebApi.WorkItemTrackingHttpClient>();
+            return new Connectors.Tfs.Rest.Sources.IterationPathSource.TfsRestIterationPathViewSource(witClient)
+                .GetTreePathFieldAllowedValues(syncProfile.TfsProject, mapping.TfsField, System.Threading.CancellationToken.None)
+                .ToList();
         }
 
         private VersionControlServer GetVersionControlServer(TfsRepository repo, string collectionKey)

@@ -1,5 +1,9 @@
 using System.Data.Entity;
+using System.Data.Entity.Core.Common;
+using System.Data.SQLite;
+using System.Data.SQLite.EF6;
 using log4net;
+using SqlServerCompact.StandIn;
 using synchronizer.Db.SQLCE.Migrations;
 using synchronizer.Domain;
 
@@ -12,6 +16,17 @@ namespace synchronizer.Db.SQLCE
     {
         public SqlCeConfiguration()
         {
+            // SQLite stands in for SQL Server Compact (see stubs/SqlCe): its provider, a migrations
+            // SQL generator, and the translation of the identity reset used by Seed.
+            var services = (DbProviderServices)SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices));
+            SetProviderFactory("System.Data.SQLite", SQLiteFactory.Instance);
+            SetProviderFactory("System.Data.SQLite.EF6", SQLiteProviderFactory.Instance);
+            SetProviderServices("System.Data.SQLite", services);
+            SetProviderServices("System.Data.SQLite.EF6", services);
+            SetMigrationSqlGenerator("System.Data.SQLite", () => new SqliteMigrationSqlGenerator());
+            SetMigrationSqlGenerator("System.Data.SQLite.EF6", () => new SqliteMigrationSqlGenerator());
+            SetProviderFactoryResolver(new SqliteProviderFactoryResolver());
+            AddInterceptor(new SqlCeIdentityCommandInterceptor());
         }
     }
 

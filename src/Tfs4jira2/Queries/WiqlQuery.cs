@@ -65,7 +65,7 @@ namespace synchronizer.Tfs4jira2.Queries
                 var mappedTypes = GetMappedTypesForQuery();
                 // Filtering was judged possible but yielded no types, and an empty "in ()" list is
                 // not sent, so the run is stopped instead.
-                if (mappedTypes.IsNullOrEmpty()) { throw new Exceptions.SynchronizationException("There are no mapped values for TFS Work Item Type mapping");  }
+                if (mappedTypes.IsNullOrEmpty()) { throw new synchronizer.Exceptions.SynchronizationException("There are no mapped values for TFS Work Item Type mapping");  }
                 conditions.Add(
                     string.Format(
                         "[{0}] in ({1})", 

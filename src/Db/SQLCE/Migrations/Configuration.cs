@@ -31,11 +31,11 @@ namespace synchronizer.Db.SQLCE.Migrations
         {
             // Each call moves the table's next identity value to one past its largest Id. A table
             // with no rows gives null and is left unchanged.
-            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "ValueMappings", () => context.ValueMappings.Max(u => u.Id));
-            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "FieldMappings", () => context.FieldMappings.Max(u => u.Id));
-            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "SynchronizationErrors", () => context.SynchronizationErrors.Max(u => u.Id));
-            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "SynchronizationFilters", () => context.SynchronizationFilters.Max(u => u.Id));
-            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "Synchronizations", () => context.Synchronizations.Max(u => u.Id));
+            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "ValueMappings", () => context.ValueMappings.Max(u => (int?)u.Id));
+            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "FieldMappings", () => context.FieldMappings.Max(u => (int?)u.Id));
+            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "SynchronizationErrors", () => context.SynchronizationErrors.Max(u => (int?)u.Id));
+            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "SynchronizationFilters", () => context.SynchronizationFilters.Max(u => (int?)u.Id));
+            FixIndentitySeedBrokenAfterFirebirdCompatibilityMigration(context, "Synchronizations", () => context.Synchronizations.Max(u => (int?)u.Id));
 
             EncryptPasswords(context);
             MigrateUserFields(context);

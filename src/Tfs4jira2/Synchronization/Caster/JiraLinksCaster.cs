@@ -145,7 +145,11 @@ namespace synchronizer.Tfs4jira2.Synchronization.Caster
 		{
 			Forward = 0x01,
 			Backward = 0x02,
-			Both = Forward | Backward
+			Both = Forward | Backward,
+			// Names used for hierarchy links: the current issue is the link's inward issue (Forward)
+			// or its outward issue (Backward).
+			TfsToJira = Forward,
+			JiraToTfs = Backward
 		}
 	}
 }

@@ -74,7 +74,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.SingleSynchronization
         }
 
         public IssueWorkItemPair(SynchronizationContext context, IItem wi, IJiraService jiraService,
-            bool isMarkedForForcedSynchronization, CancellationToken cancellationToken)
+            bool isMarkedForForcedSynchronization = false, CancellationToken cancellationToken = default)
         {
             try
             {

@@ -5,7 +5,6 @@ using LanguageExt;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Generic.Sources;
 using synchronizer.Domain.Entity;
-using synchronizer.Domain.Exceptions.Pair;
 using synchronizer.Extensions;
 using synchronizer.Services;
 using synchronizer.Tfs4jira2.Extensions;

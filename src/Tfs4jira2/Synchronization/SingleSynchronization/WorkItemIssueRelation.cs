@@ -1,6 +1,5 @@
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Domain.Entity;
-using synchronizer.Domain.Exceptions.Pair;
 using synchronizer.Exceptions;
 
 namespace synchronizer.Tfs4jira2.Synchronization.SingleSynchronization

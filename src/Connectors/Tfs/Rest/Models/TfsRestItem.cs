@@ -9,7 +9,6 @@ using synchronizer.Connectors.Tfs.Rest.Fetching;
 using synchronizer.Connectors.Tfs.Rest.Models.Attachments;
 using synchronizer.Connectors.Tfs.Rest.Models.Links;
 using synchronizer.Connectors.Tfs.Rest.Utils;
-using synchronizer.Connectors.Tfs.Tfs2015.Models.Attachments;
 using synchronizer.Tfs4jira2.Synchronization.RemoteLinks;
 using System;
 using System.Collections.Generic;

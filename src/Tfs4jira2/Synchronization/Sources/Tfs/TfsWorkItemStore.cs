@@ -17,6 +17,14 @@ namespace synchronizer.Tfs4jira2.Synchronization.Sources.Tfs
             ConfigureWorkItemStore(tfsCollectionGuid, tfsConfigurationServer);
         }
 
+        /// <summary>
+        /// Opens the store of the profile's collection, connecting with the profile's credentials.
+        /// </summary>
+        public TfsWorkItemStore(synchronizer.Domain.SynchronizationProfile synchronizationProfile)
+            : this(synchronizationProfile.TfsCollection, new synchronizer.Connectors.Tfs.Soap.TfsSoapConnectionFactory().Create(synchronizationProfile.TfsCredentials))
+        {
+        }
+
         private void ConfigureWorkItemStore(string tfsCollectionGuid, TfsConfigurationServer tfsConfigurationServer)
         {
             // new Guid throws FormatException if the string is not a valid Guid.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using synchronizer.Connectors.Tfs.Sources.AllowedFieldValuesSources;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using synchronizer.Domain.Entity;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;

@@ -4,7 +4,7 @@ using log4net;
 using synchronizer.Mapping;
 using synchronizer.Domain.Entity;
 using synchronizer.Helpers;
-using synchronizer.Services.JiraSprintsService;
+using static synchronizer.Services.JiraSprintsService;
 using synchronizer.Tfs4jira2.Synchronization.Model;
 
 namespace synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
