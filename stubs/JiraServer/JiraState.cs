@@ -109,7 +109,7 @@ namespace JiraServer
 
         public static JiraState Load(string path)
         {
-            var seed = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+            var seed = JsonNode.Parse(File.ReadAllText(path), null, new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true }).AsObject();
             var s = new JiraState();
             s.ServerInfo = (seed["serverInfo"] ?? new JsonObject()).AsObject();
             foreach (var u in Arr(seed, "users"))

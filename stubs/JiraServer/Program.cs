@@ -18,6 +18,9 @@ for (var a = 0; a < args.Length - 1; a++)
         data = args[a + 1];
 }
 
+// "dotnet run" may start in the project folder: a relative path is also tried from the caller's folder.
+if (!File.Exists(data) && Environment.GetEnvironmentVariable("PWD") is string pwd && File.Exists(Path.Combine(pwd, data)))
+    data = Path.Combine(pwd, data);
 var state = JiraState.Load(data);
 var gate = new SemaphoreSlim(1, 1);
 var builder = WebApplication.CreateSlimBuilder();

@@ -54,6 +54,12 @@ namespace Microsoft.TeamFoundation.Client
             return (T)GetService(typeof(T));
         }
 
+        /// <summary>A REST client of the given type on this connection's URL and credentials.</summary>
+        public T GetClient<T>() where T : Microsoft.VisualStudio.Services.WebApi.VssHttpClientBase
+        {
+            return (T)Activator.CreateInstance(typeof(T), Uri, Credentials);
+        }
+
         internal abstract object CreateService(Type serviceType);
 
         /// <summary>Reads the authenticated identity; throws TeamFoundationServerUnauthorizedException when the credentials are refused.</summary>
