@@ -375,8 +375,7 @@ namespace synchronizer.Controllers
         {
             using (DbConnectionPool.CreateManualConnection())
             {
-                var changesetsForIssues = _checkinsScanningService.GetChangesetsForIssues(Request, _cryptoService, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
-                return WithError(() => Json(changesetsForIssues, JsonRequestBehavior.AllowGet));
+                return WithError(() => Json(_checkinsScanningService.GetChangesetsForIssues(Request, _cryptoService, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult(), JsonRequestBehavior.AllowGet));
             }
         }
 
@@ -385,8 +384,7 @@ namespace synchronizer.Controllers
         {
             using (DbConnectionPool.CreateManualConnection())
             {
-                var changesetsAssociatedForIssues = _checkinsScanningService.GetChangesetsAssociatedForIssues(Request, _cryptoService, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
-                return WithError(() => Json(changesetsAssociatedForIssues, JsonRequestBehavior.AllowGet));
+                return WithError(() => Json(_checkinsScanningService.GetChangesetsAssociatedForIssues(Request, _cryptoService, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult(), JsonRequestBehavior.AllowGet));
             }
         }
 
@@ -407,11 +405,9 @@ namespace synchronizer.Controllers
 
             var associated = Equals("true", Request["associated"]);
 
-            var changesetsForIssues = _checkinsScanningService.GetChangesetsForIssues(jiraUrl, issues, associated, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
-
             using (DbConnectionPool.CreateManualConnection())
             {
-                return WithError(() => Json(changesetsForIssues, JsonRequestBehavior.AllowGet));
+                return WithError(() => Json(_checkinsScanningService.GetChangesetsForIssues(jiraUrl, issues, associated, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult(), JsonRequestBehavior.AllowGet));
             }
         }
 

@@ -5,7 +5,6 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Web;
 
 namespace synchronizer.Security.MembershipProviders
 {
@@ -19,7 +18,7 @@ namespace synchronizer.Security.MembershipProviders
                 return false;
             }
 
-            var path = Path.Combine(HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory, file);
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             var name = string.IsNullOrEmpty(domain) ? userName : domain + "\\" + userName;
             return File.Exists(path) && File.ReadAllLines(path)
                 .Select(line => line.Split(new[] { ':' }, 2))

@@ -2,7 +2,6 @@ using System;
 using System.Configuration.Provider;
 using System.IO;
 using System.Linq;
-using System.Web;
 using System.Web.Security;
 
 namespace synchronizer.Security.MembershipProviders
@@ -17,7 +16,7 @@ namespace synchronizer.Security.MembershipProviders
 
         private static string AdministratorsFile
         {
-            get { return Path.Combine(HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory, "App_Data", AdministratorsFileName); }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", AdministratorsFileName); }
         }
 
         public bool ValidateUserAndCheckIfAdmin(string userName, string domain, string password, out bool isAdmin)

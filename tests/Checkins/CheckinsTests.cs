@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Microsoft.TeamFoundation.VersionControl.Client;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using synchronizer.Client;
+using synchronizer.Controllers;
+using synchronizer.Domain.scan;
+using synchronizer.Models.Git;
+using synchronizer.Services;
+using Xunit;
+using GitChange = synchronizer.Models.Git.Change;
+
+namespace synchronizer.Tests.Checkins
+{
+    /// <summary>
+    /// Check-ins scanning: a Git repository scanned by the scheduler's scan and served to the Jira
+    /// add-on through the encrypted exchange; the key matching and the scan rules.
+    /// </summary>
+    public class CheckinsTests
+    {
+        private readonly CryptoService crypto = new CryptoService();
+        private readonly GitServer git = new GitServer();
+        private readonly CheckinsScanningService service;
+
+        public CheckinsTests()
+        {
+            new DatabaseTests(); // the shared test database and the settings service the password ciphering asks for
+            service = new CheckinsScanningService
+            {
+                SyncProfileService = new SyncProfileService(), CryptoService = crypto, TfsGitClient = git,
+                TfsGitScanningService = new TfsGitScanningService { TfsGitClient = git }
+            };
+        }
+
+        private string AddGitConfiguration(string key)
+        {
+            var jiraUrl = $"http://jira-{Guid.NewGuid():N}.test";
+            var guid = service.Add(new JiraCheckinsScanConfig { JiraUrl = jiraUrl, CryptoKey = key });
+            service.AddTfsRepo(guid.ToString(), new TfsRepository
+            {
+                Guid = Guid.NewGuid(), Url = "http://tfs.test/tfs", UserName = "u", Password = "p", GitRepo = true, GitProject = "Alpha",
+                GitRepoName = "web", GitRepoId = "r1", StartRevision = 1, ScanSize = 100, MaxScannedFiles = 30
+            });
+            return jiraUrl;
+        }
+
+        /// <summary>Posts the form the add-on posts: the Jira URL and the issue keys encrypted with the shared key (a random IV unless given).</summary>
+        private JsonResult CallAddOn(string jiraUrl, string key, string plaintext, out int status, string iv = null)
+        {
+            var encoded = iv == null ? crypto.Encode(key, plaintext) : new Encoded { Iv = iv, Ciphertext = crypto.EncodeWithIV(key, iv, plaintext) };
+            var form = new NameValueCollection { { "jira", jiraUrl }, { "data", JsonConvert.SerializeObject(new { ciphertext = encoded.Ciphertext, iv = encoded.Iv }) } };
+            var context = new Context(form);
+            var controller = new CheckinsController(service, crypto, null, null, null);
+            controller.ControllerContext = new ControllerContext(context, new RouteData(), controller);
+            var result = controller.GetIssueChangesets(CancellationToken.None);
+            status = context.Response.StatusCode;
+            return result;
+        }
+
+        [Fact]
+        public void ScannedGitCommitsAreServedToTheAddOnForTheirIssue()
+        {
+            var key = crypto.GenerateKey("add-on password");
+            var jiraUrl = AddGitConfiguration(key);
+            var sha = git.Push("Fix rounding ALPHA-7");
+
+            service.MaybeRunAll();
+            service.FetchCommitDetailsForAllRepositories();
+
+            var result = CallAddOn(jiraUrl + "/", key, "ALPHA-7", out var status);
+            Assert.Equal(200, status);
+            var answer = JObject.Parse(crypto.Decode(key, (Encoded)result.Data));
+            var changeSet = answer["changeSets"]["changeSets"].Single();
+            Assert.Equal(sha, (string)changeSet["id"]);
+            Assert.Equal("Fix rounding ALPHA-7", (string)changeSet["comment"]);
+        }
+
+        [Fact]
+        public void AWrongKeyOrAnUnknownJiraUrlIsAnsweredWithTheError()
+        {
+            var jiraUrl = AddGitConfiguration(crypto.GenerateKey("add-on password"));
+
+            // A fixed IV: a wrong key then fails the padding check every time, not by chance.
+            var wrongKey = CallAddOn(jiraUrl, crypto.GenerateKey("other password"), "ALPHA-7", out var status, crypto.GenerateKey("iv"));
+            Assert.Equal(400, status);
+            Assert.Contains("encryption password is the same", JObject.FromObject(wrongKey.Data)["error"].ToString());
+
+            var unknown = CallAddOn("http://unknown.test", crypto.GenerateKey("add-on password"), "ALPHA-7", out status);
+            Assert.Equal(400, status);
+            Assert.Contains("not found in synchronizer configuration", JObject.FromObject(unknown.Data)["error"].ToString());
+        }
+
+        [Fact]
+        public void IssueKeysAreFoundOnceInCommentsAndNotes()
+        {
+            var changeset = new ChangesetWrapper("ALPHA-1 fixes A-2 and ALPHA-1; see beta_x-7", 5, "jdoe", "jdoe", DateTime.UtcNow,
+                new CheckinNote(new[] { new CheckinNoteFieldValue("Reviewer", "BETA-3") }), new AssociatedWorkItemInfo[0], new Microsoft.TeamFoundation.VersionControl.Client.Change[0]);
+
+            var set = new TfsChangeSet(new TfsRepository { Guid = Guid.NewGuid(), MaxScannedFiles = 30 }, changeset);
+
+            Assert.Equal(new[] { "ALPHA-1", "BETA-3", "beta_x-7" }, set.IssueHits.Select(hit => hit.IssueKey).OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(new[] { "ALPHA", "BETA", "beta_x" }, set.ProjectHits.Select(hit => hit.ProjectKey).OrderBy(k => k, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void AnUpwardGitScanTakesOnlyNewerPushesOldestFirst()
+        {
+            var since = new DateTime(2024, 2, 2, 12, 0, 0, DateTimeKind.Utc);
+            git.Push("old", since.AddHours(-1));
+            var first = git.Push("first", since.AddHours(1));
+            var second = git.Push("second", since.AddHours(2));
+
+            var result = new TfsGitScanningService { TfsGitClient = git }.ScanCommitsUpFromDate(new TfsRepository(), since);
+
+            Assert.Equal(new[] { first, second }, result.Commits.Select(c => c.CommitId));
+            Assert.Equal(since.AddHours(2), result.LatestRetrievedPushDateTime);
+        }
+
+        [Fact]
+        public void ARepositoryRaisedToANewStartRevisionMovesItsScanPosition()
+        {
+            var repository = new TfsRepository { Guid = Guid.NewGuid(), StartRevision = 1, LastScannedRevision = 40 };
+
+            repository.UpdateWith(new TfsRepository { Guid = Guid.NewGuid(), StartRevision = 100 });
+            Assert.Equal(100, repository.LastScannedRevision);
+            repository.UpdateWith(new TfsRepository { Guid = Guid.NewGuid(), StartRevision = 10 });
+            Assert.Equal(100, repository.LastScannedRevision);
+        }
+
+        /// <summary>The Git REST answers of the server: pushes, each with one commit.</summary>
+        private class GitServer : ITfsGitClient
+        {
+            private readonly List<Push> pushes = new List<Push>();
+
+            public string Push(string comment, DateTime? date = null)
+            {
+                var sha = Guid.NewGuid().ToString("N") + "abcdefgh";
+                var when = date ?? DateTime.UtcNow.AddMinutes(-5);
+                var commit = new Commit
+                {
+                    CommitId = sha, Comment = comment, Committer = new Commiter { Name = "John Doe", Date = when },
+                    ChangeCounts = new Dictionary<string, int> { { "Edit", 1 } },
+                    Changes = new[] { new GitChange { ChangeType = ChangeType.Edit, Item = new synchronizer.Models.Git.Item { Path = "/src/total.js" } } }
+                };
+                pushes.Insert(0, new Push { PushId = (pushes.Count + 1).ToString(), Date = when, Commits = new[] { commit } });
+                return sha;
+            }
+
+            public IEnumerable<Push> FetchPushesList(TfsRepository tfsRepository, DateTime? newerThan, DateTime? olderThan = null, int pushesLimit = int.MaxValue) =>
+                pushes.Where(p => (newerThan == null || p.Date >= newerThan) && (olderThan == null || p.Date <= olderThan)).Take(pushesLimit).ToList();
+
+            public IEnumerable<Commit> FetchPushCommits(TfsRepository tfsRepository, string pushId) => pushes.Single(p => p.PushId == pushId).Commits;
+
+            public Commit FetchCommitDetails(TfsRepository tfsRepository, string commitId) => pushes.SelectMany(p => p.Commits).Single(c => c.CommitId == commitId);
+
+            public Commit FetchCommitDetails(TfsRepository tfsRepository, Commit commit) => FetchCommitDetails(tfsRepository, commit.CommitId);
+
+            public IEnumerable<Repository> FetchRepositories(TfsRepository tfsRepository) => new Repository[0];
+
+            public IEnumerable<Branch> FetchBranchList(TfsRepository tfsRepository) => new Branch[0];
+        }
+
+        private class Context : HttpContextBase
+        {
+            private readonly HttpRequestBase request;
+            private readonly HttpResponseBase response = new Response();
+
+            public Context(NameValueCollection form)
+            {
+                request = new Request(form);
+            }
+
+            public override HttpRequestBase Request => request;
+
+            public override HttpResponseBase Response => response;
+        }
+
+        private class Request : HttpRequestBase
+        {
+            private readonly NameValueCollection form;
+
+            public Request(NameValueCollection form)
+            {
+                this.form = form;
+            }
+
+            public override NameValueCollection Form => form;
+        }
+
+        private class Response : HttpResponseBase
+        {
+            public override int StatusCode { get; set; } = 200;
+
+            public override bool TrySkipIisCustomErrors { get; set; }
+        }
+    }
+}
