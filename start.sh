@@ -9,7 +9,7 @@ root=$(pwd)
 run="$root/run"
 mkdir -p "$run"
 stop() {
-    for f in "$run"/*.pid; do [ -f "$f" ] && kill "$(cat "$f")" 2>/dev/null; rm -f "$f"; done
+    for f in "$run"/*.pid; do [ -f "$f" ] && { kill "$(cat "$f")" 2>/dev/null || true; }; rm -f "$f"; done
     true
 }
 if [ "$1" = stop ]; then stop; exit 0; fi
@@ -23,8 +23,8 @@ start_bg() { # name, command...
     nohup "$@" > "$run/$name.log" 2>&1 &
     echo $! > "$run/$name.pid"
 }
-[ -f stubs/JiraServer/JiraServer.csproj ] && start_bg jira dotnet run --no-build --project stubs/JiraServer -- --port 8090 --data stubs/JiraServer/seed.json
-[ -f stubs/TfsServer/TfsServer.csproj ] && start_bg tfs dotnet run --no-build --project stubs/TfsServer -- --port 8091 --data stubs/TfsServer/tfs-data.json
+[ -f stubs/JiraServer/JiraServer.csproj ] && start_bg jira dotnet run --no-build --project stubs/JiraServer -- --port 8090 --data "$root/stubs/JiraServer/seed.json"
+[ -f stubs/TfsServer/TfsServer.csproj ] && start_bg tfs dotnet run --no-build --project stubs/TfsServer -- --port 8091 --data "$root/stubs/TfsServer/tfs-data.json"
 sed -e "s#RUNDIR#$run#g" -e "s#SITEROOT#$root/src#g" stubs/nginx-fastcgi.conf > "$run/nginx.conf"
 [ "$(id -u)" = 0 ] && sed -i "1i user root;" "$run/nginx.conf"
 MONO_IOMAP=all start_bg fastcgi fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000
