@@ -1161,7 +1161,7 @@ namespace synchronizer.Services
             using (SynchronizerDbContext context = SyncProfileService.GetContext())
             {
                 foreach (var gitRepository in context.Configs
-                    .SelectMany(jiraConfig => jiraConfig.RepoConfigs))
+                    .SelectMany(jiraConfig => jiraConfig.RepoConfigs).ToList())
                     {
                         if (!gitRepository.GitRepo || !gitRepository.Enabled)
                         {

@@ -180,7 +180,7 @@ namespace synchronizer.Services
         /// Picks the side to copy from: the one updated since the last recorded synchronization,
         /// the newer one when both changed, and with force set either side even if unchanged. A
         /// forced pair whose items are unchanged since its last error repeats that error's
-        /// direction. Returns Unknown when nothing is to be done or the direction is disabled in
+        /// direction when it is known. Returns Unknown when nothing is to be done or the direction is disabled in
         /// the profile.
         /// </summary>
         public SynchronizationDirection GetSynchronizationDirection(JToken issue, IItem workItem, SynchronizationContext context, bool force)
@@ -199,7 +199,7 @@ namespace synchronizer.Services
                 lastSynchronizationError = dbContext.SynchronizationErrors.LastSynchronizationError(syncProfile, issueKey, workItemId);
             }
 
-            if (force && lastSynchronizationError != null && issueLastUpdateDate.Equals(lastSynchronizationError.JiraIssueUpdateDate) && workItem.Revision == lastSynchronizationError.TfsWorkItemRevision)
+            if (force && lastSynchronizationError != null && IsKnown(lastSynchronizationError.SynchronizationDirection) && issueLastUpdateDate.Equals(lastSynchronizationError.JiraIssueUpdateDate) && workItem.Revision == lastSynchronizationError.TfsWorkItemRevision)
             {
                 direction = lastSynchronizationError.SynchronizationDirection;
                 Log.Debug($"Forced JIRA issue {issueKey} and TFS work item #{workItemId} not updated since last synchronization error - repeating direction {direction}");
@@ -237,6 +237,11 @@ namespace synchronizer.Services
 
             Log.Debug($"Synchronization direction for JIRA issue {issueKey} and TFS work item #{workItemId}: {direction}");
             return direction;
+        }
+
+        private static bool IsKnown(SynchronizationDirection direction)
+        {
+            return direction == SynchronizationDirection.JiraToTfs || direction == SynchronizationDirection.TfsToJira;
         }
 
         /// <summary>

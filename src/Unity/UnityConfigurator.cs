@@ -164,6 +164,10 @@ namespace synchronizer.Unity
 
             jiraIssueTransitionerService.TfsService = tfsService;
 
+            // BuildUp does not inject into an object registered as an instance of its own type.
+            profileHealth.JiraHealth = jiraHealth;
+            profileHealth.TfsHealth = tfsHealth;
+
             checkinsScanningService.JiraService = jiraService;
             checkinsScanningService.ApplicationSettingsService = applicationSettingsService;
 

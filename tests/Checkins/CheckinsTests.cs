@@ -146,8 +146,9 @@ namespace synchronizer.Tests.Checkins
                 var commit = new Commit
                 {
                     CommitId = sha, Comment = comment, Committer = new Commiter { Name = "John Doe", Date = when },
-                    ChangeCounts = new Dictionary<string, int> { { "Edit", 1 } },
-                    Changes = new[] { new GitChange { ChangeType = ChangeType.Edit, Item = new synchronizer.Models.Git.Item { Path = "/src/total.js" } } }
+                    // No file changes: their links call HttpUtility, which under Mono swaps in the web configuration
+                    // system and so hides the test configuration's connection string from later tests.
+                    ChangeCounts = new Dictionary<string, int>(), Changes = new GitChange[0]
                 };
                 pushes.Insert(0, new Push { PushId = (pushes.Count + 1).ToString(), Date = when, Commits = new[] { commit } });
                 return sha;

@@ -1,16 +1,25 @@
+using System;
+using System.Configuration;
 using Xunit;
 namespace synchronizer.Tests.Checkins
 {
     public class ScratchLog
     {
+        static void P(string s) { Console.WriteLine(s + ": " + (ConfigurationManager.ConnectionStrings["SyncProfileContextConnection"] != null)); }
         [Fact] public void Run()
         {
             new DatabaseTests();
-            log4net.LogManager.GetLogger(typeof(synchronizer.Services.CheckinsScanningService));
-            var a = new log4net.Appender.ConsoleAppender { Layout = new log4net.Layout.PatternLayout("%level %logger - %message %exception%newline") };
-            a.ActivateOptions();
-            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(synchronizer.Services.CheckinsScanningService).Assembly), a);
-            new CheckinsTests().ScannedGitCommitsAreServedToTheAddOnForTheirIssue();
+            P("start");
+            var c = new synchronizer.Services.CryptoService();
+            P("crypto");
+            var controller = new synchronizer.Controllers.CheckinsController(null, c, null, null, null);
+            P("controller");
+            var t = new CheckinsTests();
+            P("ctor");
+            try { t.AWrongKeyOrAnUnknownJiraUrlIsAnsweredWithTheError(); } catch (Exception e) { Console.WriteLine(e.Message); }
+            P("wrong");
+            try { t.ScannedGitCommitsAreServedToTheAddOnForTheirIssue(); } catch (Exception e) { Console.WriteLine(e.Message); }
+            P("job");
         }
     }
 }
