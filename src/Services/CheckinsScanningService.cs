@@ -898,7 +898,7 @@ namespace synchronizer.Services
                 _lastScan = DateTime.Now;
                 using (SynchronizerDbContext context = SyncProfileService.GetContext())
                 {
-                    foreach (JiraCheckinsScanConfig config in context.Configs)
+                    foreach (JiraCheckinsScanConfig config in context.Configs.ToList())
                     {
                         RunScanFor(context, config);
                     }

@@ -542,9 +542,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public string ReferenceName => FieldDefinition.ReferenceName;
         public AllowedValuesCollection AllowedValues => FieldDefinition.AllowedValues;
 
+        /// <summary>An unset text field reads as the empty string, as the client library gives it.</summary>
         public object Value
         {
-            get => value;
+            get => value ?? (FieldDefinition.SystemType == typeof(string) ? string.Empty : null);
             set => this.value = value;
         }
 

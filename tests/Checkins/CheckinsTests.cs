@@ -167,39 +167,5 @@ namespace synchronizer.Tests.Checkins
 
             public IEnumerable<Branch> FetchBranchList(TfsRepository tfsRepository) => new Branch[0];
         }
-
-        private class Context : HttpContextBase
-        {
-            private readonly HttpRequestBase request;
-            private readonly HttpResponseBase response = new Response();
-
-            public Context(NameValueCollection form)
-            {
-                request = new Request(form);
-            }
-
-            public override HttpRequestBase Request => request;
-
-            public override HttpResponseBase Response => response;
-        }
-
-        private class Request : HttpRequestBase
-        {
-            private readonly NameValueCollection form;
-
-            public Request(NameValueCollection form)
-            {
-                this.form = form;
-            }
-
-            public override NameValueCollection Form => form;
-        }
-
-        private class Response : HttpResponseBase
-        {
-            public override int StatusCode { get; set; } = 200;
-
-            public override bool TrySkipIisCustomErrors { get; set; }
-        }
     }
 }

@@ -266,7 +266,12 @@ namespace synchronizer.Tfs4jira2.Services
                 return "";
             }
 
-            return new StreamReader(responseStream).ReadToEnd();
+            // Closing the stream hands the connection back; Mono keeps it until then, even after
+            // the body is read, and allows only two connections per host.
+            using (var streamReader = new StreamReader(responseStream))
+            {
+                return streamReader.ReadToEnd();
+            }
         }
 
         public virtual HealthCheckResultGroup CheckUser(SynchronizationProfile synchronizationProfile)

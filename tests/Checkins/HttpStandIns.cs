@@ -1,0 +1,56 @@
+using System.Collections.Specialized;
+using System.Web;
+
+namespace synchronizer.Tests
+{
+    /// <summary>The HTTP context a controller action reads in the tests: the posted form, the response status and MapPath.</summary>
+    internal class Context : HttpContextBase
+    {
+        private readonly HttpRequestBase request;
+        private readonly HttpResponseBase response = new StatusResponse();
+        private readonly HttpServerUtilityBase server;
+
+        public Context(NameValueCollection form, string siteRoot = null)
+        {
+            request = new FormRequest(form);
+            server = new SiteServer(siteRoot);
+        }
+
+        public override HttpRequestBase Request => request;
+
+        public override HttpResponseBase Response => response;
+
+        public override HttpServerUtilityBase Server => server;
+
+        private class FormRequest : HttpRequestBase
+        {
+            private readonly NameValueCollection form;
+
+            public FormRequest(NameValueCollection form)
+            {
+                this.form = form;
+            }
+
+            public override NameValueCollection Form => form;
+        }
+
+        private class StatusResponse : HttpResponseBase
+        {
+            public override int StatusCode { get; set; } = 200;
+
+            public override bool TrySkipIisCustomErrors { get; set; }
+        }
+
+        private class SiteServer : HttpServerUtilityBase
+        {
+            private readonly string siteRoot;
+
+            public SiteServer(string siteRoot)
+            {
+                this.siteRoot = siteRoot;
+            }
+
+            public override string MapPath(string path) => System.IO.Path.Combine(siteRoot, path.TrimStart('~', '/'));
+        }
+    }
+}
