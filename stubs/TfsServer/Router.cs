@@ -588,7 +588,7 @@ namespace TfsServer
             ["url"] = $"{scope.CollectionUrl}/_apis/wit/fields/{f.ReferenceName}"
         };
 
-        private static JsonObject TypeFieldJson(Scope scope, WitType type, TypeField f, bool withAllowed)
+        private JsonObject TypeFieldJson(Scope scope, WitType type, TypeField f, bool withAllowed)
         {
             var json = new JsonObject
             {
@@ -601,7 +601,9 @@ namespace TfsServer
             };
             if (withAllowed)
             {
-                json["allowedValues"] = new JsonArray(f.AllowedValues.Select(v => (JsonNode)v).ToArray());
+                // an identity field with no list of its own allows the server's users, by display name
+                var allowed = f.AllowedValues.Count == 0 && f.Definition.IsIdentity ? state.Users.Select(u => u.DisplayName) : f.AllowedValues;
+                json["allowedValues"] = new JsonArray(allowed.Select(v => (JsonNode)v).ToArray());
             }
 
             return json;
