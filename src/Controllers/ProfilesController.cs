@@ -18,7 +18,7 @@ namespace synchronizer.Controllers
     public class ProfilesController : BaseController
     {
         [Dependency]
-        public SyncProfileService SyncProfileService { get; set; }
+        public ISyncProfileService SyncProfileService { get; set; }
         [Dependency]
 	    public ProfileHealth ProfileHealth { get; set; }
 

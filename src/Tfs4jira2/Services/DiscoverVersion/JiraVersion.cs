@@ -91,8 +91,10 @@ namespace synchronizer.Tfs4jira2.Services.DiscoverVersion
                 return "";
             }
 
-            var result = new StreamReader(responseStream).ReadToEnd();
-            return result;
+            using (var reader = new StreamReader(responseStream))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

@@ -85,7 +85,7 @@ namespace synchronizer.Tfs4jira2.Services.DiscoverVersion
             httpRequest.AllowAutoRedirect = false;
             try
             {
-                httpRequest.GetResponse();
+                httpRequest.GetResponse().Close();
             }
             catch (WebException ex)
             {
@@ -117,9 +117,9 @@ namespace synchronizer.Tfs4jira2.Services.DiscoverVersion
 
             try
             {
-                WebResponse response = httpRequest.GetResponse();
-                if (response.GetResponseStream() != null)
-                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (WebResponse response = httpRequest.GetResponse())
+                    if (response.GetResponseStream() != null)
+                        return new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception)
             {
