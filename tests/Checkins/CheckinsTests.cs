@@ -80,6 +80,7 @@ namespace synchronizer.Tests.Checkins
             var changeSet = answer["changeSets"]["changeSets"].Single();
             Assert.Equal(sha, (string)changeSet["id"]);
             Assert.Equal("Fix rounding ALPHA-7", (string)changeSet["comment"]);
+            Assert.Equal("/src/total.js", (string)changeSet["changes"]["changes"].Single()["path"]);
         }
 
         [Fact]
@@ -146,9 +147,8 @@ namespace synchronizer.Tests.Checkins
                 var commit = new Commit
                 {
                     CommitId = sha, Comment = comment, Committer = new Commiter { Name = "John Doe", Date = when },
-                    // No file changes: their links call HttpUtility, which under Mono swaps in the web configuration
-                    // system and so hides the test configuration's connection string from later tests.
-                    ChangeCounts = new Dictionary<string, int>(), Changes = new GitChange[0]
+                    ChangeCounts = new Dictionary<string, int> { { "Edit", 1 } },
+                    Changes = new[] { new GitChange { ChangeType = ChangeType.Edit, Item = new synchronizer.Models.Git.Item { Path = "/src/total.js" } } }
                 };
                 pushes.Insert(0, new Push { PushId = (pushes.Count + 1).ToString(), Date = when, Commits = new[] { commit } });
                 return sha;

@@ -53,36 +53,18 @@ namespace synchronizer.Tests.Notifications
         [Fact]
         public void ASavedSmtpConfigurationSendsItsTestMail()
         {
-            var controller = new SmtpConfigurationController(new MailNotificationsAnalyticsService(new NoAnalytics()));
+            // Analytics is on (no setting stored) and its outside service cannot be reached: the job still succeeds.
+            var analytics = new GoogleAnalyticsClient
+            {
+                ApplicationSettingsService = new ApplicationSettingsService { SyncProfileService = new SyncProfileService() }, HttpClientWrapper = new HttpClientWrapper()
+            };
+            var controller = new SmtpConfigurationController(new MailNotificationsAnalyticsService(analytics));
 
             var saved = controller.Save(Smtp(false));
             controller.Test(controller.Get());
 
             Assert.Equal(sink.Port, saved.Port);
             Assert.Contains("Subject: [test] TFS4JIRA Mail notifications test", sink.Next());
-        }
-
-        /// <summary>
-        /// Analytics switched off. (The real client's first use swaps in the web configuration system
-        /// under Mono, which hides the test configuration's connection string from other tests.)
-        /// </summary>
-        private class NoAnalytics : IGoogleAnalyticsClient
-        {
-            public void SendEvent(string category, string action, string label = null, int? value = null)
-            {
-            }
-
-            public void SendEvent(string category, string action, System.Collections.Generic.Dictionary<string, string> additionalData, string label = null, int? value = null)
-            {
-            }
-
-            public void SendTimingEvent(string category, string variable, TimeSpan value, string label = null)
-            {
-            }
-
-            public void SendSynchronousAnonymousEvent(string category, string action, string label = null, int? value = null)
-            {
-            }
         }
 
         [Fact]
