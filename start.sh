@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Builds the program and starts it with the stand-ins under stubs/:
 #   the site on http://127.0.0.1:8086/ (nginx-light -> fastcgi-mono-server4 on 127.0.0.1:9000),
-#   the Jira stand-in on http://127.0.0.1:8090/, the TFS stand-in on http://127.0.0.1:8091/tfs/.
+#   the Jira stand-in on http://127.0.0.1:8090/, the TFS stand-in on http://127.0.0.1:8091/tfs/,
+#   an SMTP server on 127.0.0.1:2525 that writes what it receives into run/mail/new (when python3-aiosmtpd is installed).
 # Stop everything with: ./start.sh stop
 set -eo pipefail
 cd "$(dirname "$0")"
@@ -25,6 +26,10 @@ start_bg() { # name, command...
 }
 [ -f stubs/JiraServer/JiraServer.csproj ] && start_bg jira dotnet run --no-build --project stubs/JiraServer -- --port 8090 --data "$root/stubs/JiraServer/seed.json"
 [ -f stubs/TfsServer/TfsServer.csproj ] && start_bg tfs dotnet run --no-build --project stubs/TfsServer -- --port 8091 --data "$root/stubs/TfsServer/tfs-data.json"
+if /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then # Debian's python3-aiosmtpd: an SMTP server for tries
+    mkdir -p "$run/mail/cur" "$run/mail/new" "$run/mail/tmp"
+    start_bg smtp /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail"
+fi
 sed -e "s#RUNDIR#$run#g" -e "s#SITEROOT#$root/src#g" stubs/nginx-fastcgi.conf > "$run/nginx.conf"
 [ "$(id -u)" = 0 ] && sed -i "1i user root;" "$run/nginx.conf"
 MONO_IOMAP=all start_bg fastcgi fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:9000
