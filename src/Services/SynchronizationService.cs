@@ -8,6 +8,7 @@ using synchronizer.Extensions;
 using synchronizer.Mapping;
 using synchronizer.Tfs4jira2.Synchronization;
 using synchronizer.Tfs4jira2.Synchronization.Caster;
+using synchronizer.Tfs4jira2.Synchronization.Initial;
 using synchronizer.Tfs4jira2.Synchronization.Sources;
 using System;
 using System.Collections.Generic;
@@ -177,71 +178,11 @@ namespace synchronizer.Services
         }
 
         /// <summary>
-        /// Picks the side to copy from: the one updated since the last recorded synchronization,
-        /// the newer one when both changed, and with force set either side even if unchanged. A
-        /// forced pair whose items are unchanged since its last error repeats that error's
-        /// direction when it is known. Returns Unknown when nothing is to be done or the direction is disabled in
-        /// the profile.
+        /// The direction rule of the initial synchronization, applied to one pair.
         /// </summary>
         public SynchronizationDirection GetSynchronizationDirection(JToken issue, IItem workItem, SynchronizationContext context, bool force)
         {
-            var syncProfile = context.SyncProfile;
-            var direction = SynchronizationDirection.Unknown;
-            var issueKey = issue["key"].Value<string>();
-            var workItemId = workItem.Id.ToString(CultureInfo.InvariantCulture);
-            var issueLastUpdateDate = issue["fields"]["updated"].Value<DateTime>().ToUniversalTime();
-
-            synchronizer.Domain.Entity.Synchronization lastSynchronization;
-            SynchronizationError lastSynchronizationError;
-            using (var dbContext = DbContextProvider.GetContext())
-            {
-                lastSynchronization = dbContext.Synchronizations.LastSynchronization(syncProfile, issueKey, workItemId);
-                lastSynchronizationError = dbContext.SynchronizationErrors.LastSynchronizationError(syncProfile, issueKey, workItemId);
-            }
-
-            if (force && lastSynchronizationError != null && IsKnown(lastSynchronizationError.SynchronizationDirection) && issueLastUpdateDate.Equals(lastSynchronizationError.JiraIssueUpdateDate) && workItem.Revision == lastSynchronizationError.TfsWorkItemRevision)
-            {
-                direction = lastSynchronizationError.SynchronizationDirection;
-                Log.Debug($"Forced JIRA issue {issueKey} and TFS work item #{workItemId} not updated since last synchronization error - repeating direction {direction}");
-            }
-            else if (issueLastUpdateDate.CompareTo(workItem.ChangedDate) > 0)
-            {
-                if (lastSynchronization == null || issueLastUpdateDate.CompareTo(lastSynchronization.JiraIssueUpdateDate) > 0 || force)
-                {
-                    direction = SynchronizationDirection.JiraToTfs;
-                }
-                else
-                {
-                    Log.Debug($"No need to perform JIRA -> TFS synchronization - JIRA issue {issueKey} has not been updated since last synchronization");
-                }
-            }
-            else if (lastSynchronization == null || workItem.Revision > lastSynchronization.TfsWorkItemRevision || force)
-            {
-                direction = SynchronizationDirection.TfsToJira;
-            }
-            else
-            {
-                Log.Debug($"No need to perform TFS -> JIRA synchronization - TFS work item #{workItemId} has not been updated since last synchronization");
-            }
-
-            // SyncDirection bit 2 enables JIRA to TFS and bit 1 enables TFS to JIRA.
-            if (direction == SynchronizationDirection.JiraToTfs && (syncProfile.SyncDirection & 2) == 0)
-            {
-                direction = SynchronizationDirection.Unknown;
-            }
-
-            if (direction == SynchronizationDirection.TfsToJira && (syncProfile.SyncDirection & 1) == 0)
-            {
-                direction = SynchronizationDirection.Unknown;
-            }
-
-            Log.Debug($"Synchronization direction for JIRA issue {issueKey} and TFS work item #{workItemId}: {direction}");
-            return direction;
-        }
-
-        private static bool IsKnown(SynchronizationDirection direction)
-        {
-            return direction == SynchronizationDirection.JiraToTfs || direction == SynchronizationDirection.TfsToJira;
+            return InitialSynchronizationPairSynchronizer.GetSynchronizationDirection(issue, workItem, context.SyncProfile, force);
         }
 
         /// <summary>

@@ -238,7 +238,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.Initial
 		/// Picks a direction from the update dates and the last saved synchronization or error,
 		/// then clears it when the profile disables that direction.
 		/// </summary>
-		private SynchronizationDirection GetSynchronizationDirection(JToken issue,
+		internal static SynchronizationDirection GetSynchronizationDirection(JToken issue,
 			IItem workItem, SyncProfile syncProfile, bool force)
 		{
 			var direction = SynchronizationDirection.Unknown;
