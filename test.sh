@@ -2,6 +2,7 @@
 # Builds src/, stubs/ and tests/, then runs the tests under Mono and prints "N passed, N failed".
 set -eo pipefail
 cd "$(dirname "$0")"
+for stub in JiraServer TfsServer; do dotnet build stubs/$stub/$stub.csproj -nologo -v q -clp:ErrorsOnly; done
 dotnet build tests/Tests.csproj -nologo -v q -clp:ErrorsOnly
 out=tests/bin/Debug/net48
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48)

@@ -182,7 +182,8 @@ namespace synchronizer.Services
         {
             var mapping = AddMapping(profile, JiraStatusField, TfsStatusField, cancellationToken);
             var jiraFieldsMetadata = JiraService.GetFieldMetadata(profile, mapping);
-            var tfsFieldsMetadata = TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(profile)).GetFieldMetadata(mapping, cancellationToken);
+            // The saved profile holds the type mapping just added, whose types the REST source reads the states of.
+            var tfsFieldsMetadata = TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(Get(profile.Guid))).GetFieldMetadata(mapping, cancellationToken);
 
             var jiraAllowedValues = jiraFieldsMetadata.AllowedValues;
             var tfsAllowedValues = tfsFieldsMetadata.AllowedValues;
@@ -408,7 +409,7 @@ namespace synchronizer.Services
             if (jiraFieldMeta == null) throw new Exception("Error getting available fields data from JIRA");
             
             Log.Debug("calling tfsFieldMetaSource.GetFieldMetadata()...");
-            var tfsFieldMeta = TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(profile)).GetFieldMetadata(mapping, cancellationToken);
+            var tfsFieldMeta = TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(dbProfile)).GetFieldMetadata(mapping, cancellationToken);
             
             if (tfsFieldMeta == null) throw new Exception("Error getting available fields data from TFS");
        

@@ -448,16 +448,20 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             var typeName = (string)values["System.WorkItemType"];
             var project = Store.FindProject(projectName) ?? throw new DeniedOrNotExistException($"TF26171: The project {projectName} does not exist.");
             type = project.WorkItemTypes[typeName];
-            fields = new FieldCollection(this, type.FieldDefinitions.Select(d => new Field(this, d, Convert(d, values[d.ReferenceName]))));
+            // A reload refills the collections in place: callers keep references to them across saves.
+            var loadedFields = type.FieldDefinitions.Select(d => new Field(this, d, Convert(d, values[d.ReferenceName])));
+            fields = fields?.Reset(loadedFields) ?? new FieldCollection(this, loadedFields);
             if (fields.Contains("System.History"))
             {
                 fields["System.History"].SetOriginal(string.Empty);
             }
 
             var relations = ((json["relations"] as JArray) ?? new JArray()).ToList();
-            links = new LinkCollection(relations.Select((r, i) => Store.Service.ToLink(Store, r, i)).Where(l => l != null));
-            attachments = new AttachmentCollection(relations.Where(r => (string)r["rel"] == "AttachedFile").Select(r => new Attachment(r)));
-            revisions = null;
+            var loadedLinks = relations.Select((r, i) => Store.Service.ToLink(Store, r, i)).Where(l => l != null);
+            links = links?.Reset(loadedLinks) ?? new LinkCollection(loadedLinks);
+            var loadedAttachments = relations.Where(r => (string)r["rel"] == "AttachedFile").Select(r => new Attachment(r));
+            attachments = attachments?.Reset(loadedAttachments) ?? new AttachmentCollection(loadedAttachments);
+            revisions = revisions?.Reset(Store.Service.ReadRevisions(this));
         }
 
         /// <summary>JSON field value to the CLR type of the field; identities become their display form.</summary>
@@ -504,6 +508,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
 
         public int Count => fields.Count;
+
+        internal FieldCollection Reset(IEnumerable<Field> loaded)
+        {
+            fields.Clear();
+            fields.AddRange(loaded);
+            return this;
+        }
 
         internal Field Find(string name) =>
             fields.FirstOrDefault(f => string.Equals(f.ReferenceName, name, StringComparison.OrdinalIgnoreCase))
@@ -584,6 +595,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.revisions = revisions.ToList();
         }
 
+        internal RevisionCollection Reset(IEnumerable<Revision> loaded)
+        {
+            revisions.Clear();
+            revisions.AddRange(loaded);
+            return this;
+        }
+
         public int Count => revisions.Count;
 
         public Revision this[int index] => revisions[index];
@@ -616,6 +634,18 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal LinkCollection(IEnumerable<Link> links) : base(links.ToList())
         {
             loaded = Items.ToList();
+        }
+
+        internal LinkCollection Reset(IEnumerable<Link> links)
+        {
+            Clear();
+            loaded.Clear();
+            foreach (var link in links)
+            {
+                Add(link);
+                loaded.Add(link);
+            }
+            return this;
         }
 
         internal bool IsDirty => Added.Any() || Removed.Any();
@@ -752,6 +782,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal AttachmentCollection(IEnumerable<Attachment> attachments)
         {
             this.attachments = attachments.ToList();
+        }
+
+        internal AttachmentCollection Reset(IEnumerable<Attachment> loaded)
+        {
+            attachments.Clear();
+            attachments.AddRange(loaded);
+            return this;
         }
 
         public int Count => attachments.Count;

@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using synchronizer.Domain.Entity;
+using synchronizer.Services;
+using synchronizer.Tfs4jira2.Configuration.Services;
+using Unity;
+using Xunit;
+
+namespace synchronizer.Tests.EndToEnd
+{
+    /// <summary>
+    /// TfsService against the TFS stand-in (issue 7) through the REST connector (HostedTfs) and the
+    /// SOAP object model: a Jira issue with a comment, an attachment and a link to a synchronized
+    /// issue becomes a work item with all three, and a later change of the issue updates it.
+    /// </summary>
+    [Collection("StandIns")]
+    public class TfsServiceTests
+    {
+        private readonly StandIns standIns;
+
+        public TfsServiceTests(StandIns standIns)
+        {
+            this.standIns = standIns;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CreatesReadsUpdatesCommentsLinksAndAttachesToAWorkItem(bool hostedTfs)
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.BetaProjectId, hostedTfs);
+            standIns.Container.Resolve<ItemsLinkingConfigurationService>()
+                .AddLinksTypeMapping(profile, new ItemsLinkTypesMapping { JiraLinkType = 10003, TfsLinkType = "System.LinkTypes.Related" });
+            var tfs = standIns.Container.Resolve<ITfsService>();
+            var synchronization = standIns.Container.Resolve<ISynchronizationService>();
+            using (var context = standIns.Context(profile))
+            {
+                var target = synchronization.SynchronizeIssue(standIns.NewIssue("DEMO", "Bug", "Printer jams"), context, out _, CancellationToken.None);
+                var key = standIns.NewIssue("DEMO", "Bug", "Invoice prints blank");
+                standIns.Jira(HttpMethod.Post, $"issue/{key}/comment", new { body = "Seen on the second printer" });
+                standIns.Attach(key, "invoice.txt", "blank page");
+                standIns.Jira(HttpMethod.Post, "issueLink", new { type = new { name = "Relates" }, inwardIssue = new { key }, outwardIssue = new { key = target.Fields["Custom.JiraIssue"] } });
+
+                var created = synchronization.SynchronizeIssue(key, context, out _, CancellationToken.None);
+                var item = context.TfsConnector.GetItemsSource().GetItem(created.Id, CancellationToken.None).Result;
+                Assert.Equal("Invoice prints blank", item.Fields["System.Title"]);
+                Assert.Equal(key, item.Fields["Custom.JiraIssue"]);
+                Assert.Contains(item.CommentCollection, c => c.Text.Contains("Seen on the second printer"));
+                Assert.Equal("invoice.txt", item.AttachmentCollection.Single().Name);
+                Assert.Equal(target.Id, item.ItemsLinkCollection.Single().DestinationItemId);
+
+                standIns.Jira(HttpMethod.Put, "issue/" + key, new { fields = new { summary = "Invoice prints blank pages" } });
+                tfs.UpdateWorkItem(standIns.Container.Resolve<IJiraService>().GetIssue(key, profile), context, new List<System.Tuple<string, int>>(), CancellationToken.None).Wait();
+                item = context.TfsConnector.GetItemsSource().GetItem(created.Id, CancellationToken.None).Result;
+                Assert.Equal("Invoice prints blank pages", item.Fields["System.Title"]);
+                Assert.True(item.Revision > created.Revision);
+            }
+        }
+    }
+}
