@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Reflection;
 
@@ -9,7 +8,7 @@ namespace synchronizer
     /// Version data of this build, taken from the assembly: Version is major.minor.build of the
     /// assembly version, BuildNumber its revision and SynchronizerBuildDate (d-MM-yyyy) the date the
     /// assembly file was written. Tfs4JiraOdDeploymentUrl is the base URL of the licence service
-    /// for cloud Jira, read from the appSettings key "CloudLicenceServiceUrl".
+    /// for cloud Jira, which no setting changes (the host of the code's other outside services).
     /// </summary>
     public static class BuildInfo
     {
@@ -39,9 +38,6 @@ namespace synchronizer
             }
         }
 
-        public static string Tfs4JiraOdDeploymentUrl
-        {
-            get { return (ConfigurationManager.AppSettings["CloudLicenceServiceUrl"] ?? "").TrimEnd('/'); }
-        }
+        public const string Tfs4JiraOdDeploymentUrl = "https://tfs4jira-maintenance.example";
     }
 }
