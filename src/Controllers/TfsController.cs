@@ -182,7 +182,7 @@ namespace synchronizer.Controllers
 				var statuses = JiraService.GetStatuses(profile.JiraUrl, profile.JiraUser, profile.JiraPassword);
 				return Json(statuses, JsonRequestBehavior.AllowGet);
 			}
-			return Json(new {error = "Profile with GUID " + guid + " doesn't exist."});
+			return Json(new {error = "Profile with GUID " + guid + " doesn't exist."}, JsonRequestBehavior.AllowGet);
 		}
 
 		[CustomAuthorizeForJson]

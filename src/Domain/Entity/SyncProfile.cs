@@ -649,9 +649,9 @@ namespace synchronizer.Domain.Entity
                 throw new ArgumentException($"Direction has to be defined, but got jiraToTfs: {jiraToTfs}, tfsToJira: {tfsToJira}");
             }
 
-            // ResyncCreate starts straight in the create phase; every other mode runs the remove
-            // phase first.
-            this.InitialSyncStatus = mode == InitialSynchronizationMode.ResyncCreate ? InitialSynchronizationStatus.RunningCreatePhase : InitialSynchronizationStatus.RunningRemovePhase;
+            // ResyncCreate runs the remove phase first; every other mode starts straight in the
+            // create phase.
+            this.InitialSyncStatus = mode == InitialSynchronizationMode.ResyncCreate ? InitialSynchronizationStatus.RunningRemovePhase : InitialSynchronizationStatus.RunningCreatePhase;
 
             InitialSyncErrorsLimitReached = false;
             InitialSyncMode = mode;

@@ -1,8 +1,8 @@
 namespace synchronizer.Domain.Entity
 {
     /// <summary>
-    /// Which sync direction are we supporting? TwoWay and Undefined are appended so stored values
-    /// keep their meaning.
+    /// Which sync direction are we supporting? Undefined is appended so stored values keep their
+    /// meaning.
     /// </summary>
-    public enum SynchronizationDirection { Unknown, JiraToTfs, TfsToJira, TwoWay, Undefined }
+    public enum SynchronizationDirection { Unknown, JiraToTfs, TfsToJira, Undefined }
 }

@@ -170,9 +170,7 @@ namespace synchronizer.Tfs4jira2.Queries
 
         private bool IsSubtasksSynchronizationFromTfsEnabled()
         {
-            // Despite the name, JiraToTfs also counts here alongside TwoWay.
-            return syncProfile.SubtaskSyncDirection.Equals(SynchronizationDirection.JiraToTfs) ||
-                   syncProfile.SubtaskSyncDirection.Equals(SynchronizationDirection.TwoWay);
+            return (syncProfile.SubtaskSyncDirection & SubtaskSyncDirection.FromTFSToJIRA) == SubtaskSyncDirection.FromTFSToJIRA;
         }
     }
 }

@@ -96,14 +96,14 @@ namespace synchronizer.Tfs4jira2.Synchronization.Model
         }
 
         /// <summary>
-        /// A call with the parent already cached does nothing, but an uncached parent always goes
-        /// through the full rebuild below.
+        /// A call with the current parent does nothing; GetParentIssueKey reads it from the JSON
+        /// when it is not yet cached. A new parent goes through the full rebuild below.
         /// </summary>
         public virtual void SetNewParent(Option<JiraIssueModel> parentIssueModel)
         {
             var newParentIssueKey = parentIssueModel.Map(parentModel => parentModel.IssueKey);
 
-            if (parentIssueKey.HasValue && newParentIssueKey.Equals(parentIssueKey.Value))
+            if (newParentIssueKey.Equals(GetParentIssueKey()))
             {
                 return;
             }

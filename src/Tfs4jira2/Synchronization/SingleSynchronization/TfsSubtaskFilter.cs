@@ -67,7 +67,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.SingleSynchronization
             Log.Debug($"Checking type mapping in parent #{parent.Id} for work item #{workItem.Id}.");
             var parentIssueType = tfsIssueTypeCaster.FromTFSWithAllowedSpecialValues(parent, false, context);
 
-            // A null mapped type is treated as -skip- and the item is dropped.
+            // A null mapped type is kept; only a mapped value containing -skip- drops the item.
             if (IsIssueTypeNotSetAsSkip(parentIssueType))
             {
                 return true;
@@ -86,7 +86,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.SingleSynchronization
         private bool IsIssueTypeNotSetAsSkip(Newtonsoft.Json.Linq.JToken parentIssueType)
         {
             // A substring match, so any mapped value containing -skip- counts as skipped.
-            return parentIssueType != null && !parentIssueType.ToString().Contains("-skip-");
+            return parentIssueType == null || !parentIssueType.ToString().Contains("-skip-");
         }
 
         private void CreateInitialSyncLogAndDisplayAsInfo(SyncProfile syncProfile, string logMessage)
