@@ -211,7 +211,10 @@ namespace synchronizer.Services
 
                 try
                 {
-                    var issueType = tfsIssueTypeCaster.FromTFSWithAllowedSpecialValues(workItem, false, context);
+                    // A subtask's type is read from the subtask mapping, as the issue is created from it.
+                    var isSubtask = (context.SyncProfile.SubtaskSyncDirection & SubtaskSyncDirection.FromTFSToJIRA) != 0
+                        && SubtasksSynchronizer.GetParentIfMappedAsSubtask(workItem, context, cancellationToken).SynchronouslyGetResult() != null;
+                    var issueType = tfsIssueTypeCaster.FromTFSWithAllowedSpecialValues(workItem, isSubtask, context);
                     if (issueType != null && issueType.ToString().Contains("-skip-"))
                     {
                         var message = $"Work item #{workItem.Id} was skipped because work item type {workItem.TypeName} is not mapped.";

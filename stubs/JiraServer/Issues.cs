@@ -39,7 +39,7 @@ namespace JiraServer
             if (string.IsNullOrWhiteSpace(Str(fields, "summary")))
                 throw new JiraError(400, null, new() { ["summary"] = "You must specify a summary of the issue." });
 
-            var number = Issues.Where(i => i.ProjectKey == project.Key).Select(i => int.Parse(i.Key.Split('-')[1])).DefaultIfEmpty(0).Max() + 1;
+            var number = project.LastIssueNumber = Math.Max(project.LastIssueNumber, Issues.Where(i => i.ProjectKey == project.Key).Select(i => int.Parse(i.Key.Split('-')[1])).DefaultIfEmpty(0).Max()) + 1;
             var now = DateTimeOffset.UtcNow;
             var issue = new Issue { Id = NewId(), Key = key ?? $"{project.Key}-{number}", ProjectKey = project.Key, Created = now, Updated = now };
             issue.Fields["project"] = ProjectJson(project, false);

@@ -17,6 +17,7 @@ namespace JiraServer
     public class Project
     {
         public string Id, Key, Name, Lead;
+        public int LastIssueNumber; // as in Jira, the key of a deleted issue is not given again
         public List<string> IssueTypes = new(), Fields = new(), Assignable = new();
         public Dictionary<string, List<string>> FieldsByType = new();
         public JsonArray Components = new(), Versions = new();

@@ -83,13 +83,139 @@ namespace synchronizer.Tests.EndToEnd
             Assert.Contains(item.CommentCollection, c => c.Text.Contains("Happens at peak hours"));
             Assert.Equal("trace.log", item.AttachmentCollection.Single().Name);
 
-            using (var context = standIns.Context(profile))
-            {
-                item.Fields["System.Title"] = "Checkout times out at peak hours";
-                context.TfsConnector.GetItemsSink().Save(item, CancellationToken.None, null).Wait();
-            }
+            item.Fields["System.Title"] = "Checkout times out at peak hours";
+            Save(profile, item);
             Synchronize(profile);
             Assert.Equal("Checkout times out at peak hours", (string)jira.GetIssue(key, profile)["fields"]["summary"]);
+        }
+
+        private void Save(SyncProfile profile, Connectors.Generic.Models.IItem item)
+        {
+            using (var context = standIns.Context(profile))
+            {
+                context.TfsConnector.GetItemsSink().Save(item, CancellationToken.None, null).Wait();
+            }
+        }
+
+        /// <summary>
+        /// An initial synchronization started as TfsController.StartInitialSynchronization starts it, its batches
+        /// run as InitialSynchronize runs them, behind its licence check. The window ends a minute ahead (the page
+        /// refuses that), because Jira compares it by the minute.
+        /// </summary>
+        private void InitialSynchronize(SyncProfile profile, bool jiraToTfs, InitialSynchronizationMode mode)
+        {
+            var service = standIns.Container.Resolve<IInitialSynchronizationService>();
+            profile = standIns.Profiles.Get(profile.Guid);
+            profile.InitializeInitialSyncProfile(jiraToTfs, !jiraToTfs, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1), mode);
+            service.SetJiraReadOnlyStatuses(profile.Guid, new System.Collections.Generic.List<string>());
+            using (var context = standIns.Context(profile))
+            {
+                for (var batch = 0; batch < 50 && context.SyncProfile.IsInitialSyncInProgress; batch++)
+                {
+                    var phase = context.SyncProfile.InitialSyncStatus == InitialSynchronizationStatus.RunningRemovePhase
+                        ? (jiraToTfs ? "RemoveCounterpartsOfJiraIssues" : "RemoveCounterpartsOfTfsWorkItems")
+                        : (jiraToTfs ? "InitialSynchronizeJiraToTfs" : "InitialSynchronizeTfsToJira");
+                    typeof(InitialSynchronizationService).GetMethod(phase, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { context, CancellationToken.None });
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(true, InitialSynchronizationMode.Default)]
+        [InlineData(true, InitialSynchronizationMode.ResyncUpdate)]
+        [InlineData(true, InitialSynchronizationMode.ResyncCreate)]
+        [InlineData(false, InitialSynchronizationMode.Default)]
+        [InlineData(false, InitialSynchronizationMode.ResyncUpdate)]
+        [InlineData(false, InitialSynchronizationMode.ResyncCreate)]
+        public void AnInitialSynchronizationSkipsUpdatesOrRecreatesALinkedPairByItsMode(bool jiraToTfs, InitialSynchronizationMode mode)
+        {
+            var profile = Profile();
+            var key = standIns.NewIssue("DEMO", "Bug", "Search is slow", "High");
+            Synchronize(profile);
+            var item = WorkItem(profile, key);
+            if (jiraToTfs)
+            {
+                standIns.Jira(HttpMethod.Put, "issue/" + key, new { fields = new { summary = "Search is slow again" } });
+            }
+            else
+            {
+                item.Fields["System.Title"] = "Search is slow again";
+                Save(profile, item);
+            }
+
+            InitialSynchronize(profile, jiraToTfs, mode);
+
+            string title;
+            bool sameLink;
+            if (jiraToTfs)
+            {
+                var target = WorkItem(profile, key);
+                (sameLink, title) = (target.Id == item.Id, (string)target.Fields["System.Title"]);
+            }
+            else
+            {
+                using (var context = standIns.Context(profile))
+                {
+                    var linkedKey = (string)context.TfsConnector.GetItemsSource().GetItem(item.Id, CancellationToken.None).Result.Fields["Custom.JiraIssue"];
+                    (sameLink, title) = (linkedKey == key, (string)jira.GetIssue(linkedKey, profile)["fields"]["summary"]);
+                }
+            }
+            Assert.Equal((mode != InitialSynchronizationMode.ResyncCreate, mode == InitialSynchronizationMode.Default ? "Search is slow" : "Search is slow again"), (sameLink, title));
+        }
+
+        /// <summary>A type mapping of Bug alone, with the TFS default given, and subtasks both ways by parent links.</summary>
+        private SyncProfile OnlyBugs(SyncProfile profile, string tfsDefault)
+        {
+            var types = profile.FieldMappings.Single(m => m.IsWorkItemTypeMapping);
+            standIns.Profiles.RemoveValueMappingFromMapping(profile, types, types.ValueMappings.Where(v => v.TfsValue != "Bug").Select(v => v.Id).ToArray());
+            standIns.Profiles.SetMappingTfsDefault(profile, types, tfsDefault);
+            profile = standIns.Profiles.Get(profile.Guid);
+            profile.SubtaskSyncDirection = SubtaskSyncDirection.FromTFSToJIRA | SubtaskSyncDirection.FromJIRAToTFS;
+            profile.TfsLinkTypeForSubtasks = "System.LinkTypes.Hierarchy";
+            standIns.Profiles.Save(profile);
+            return standIns.Profiles.Get(profile.Guid);
+        }
+
+        [Fact]
+        public void ASubtaskChangedInTfsReachesJiraWhenUnmappedTypesAreSkipped()
+        {
+            var profile = OnlyBugs(Profile(), "-skip-");
+            var parentKey = standIns.NewIssue("DEMO", "Bug", "Exports are empty", "High");
+            var fields = new { project = new { key = "DEMO" }, issuetype = new { name = "Sub-task" }, parent = new { key = parentKey }, summary = "CSV export is empty", priority = new { name = "High" } };
+            var subtaskKey = (string)standIns.Jira(HttpMethod.Post, "issue", new { fields })["key"];
+            Synchronize(profile);
+            var subtask = WorkItem(profile, subtaskKey);
+            Assert.Equal("Task", subtask.TypeName);
+
+            subtask.Fields["System.Title"] = "CSV export is empty for new users";
+            Save(profile, subtask);
+            Synchronize(profile);
+            Assert.Equal("CSV export is empty for new users", (string)jira.GetIssue(subtaskKey, profile)["fields"]["summary"]);
+        }
+
+        [Fact]
+        public void ASecondPassOfAnUnchangedChildKeepsItsJiraParentLink()
+        {
+            var profile = Profile();
+            profile.HierarchySyncIsOn = true;
+            profile.HierarchyUseEpicLinks = false;
+            profile.HierarchyJiraLinkType = 10004;
+            standIns.Profiles.Save(profile);
+            var parentKey = standIns.NewIssue("DEMO", "Bug", "Payments fail", "High");
+            var childKey = standIns.NewIssue("DEMO", "Bug", "Card payments fail", "High");
+            Synchronize(profile);
+            var child = WorkItem(profile, childKey);
+            child.ItemsLinkCollection.AddParent(WorkItem(profile, parentKey).Id);
+            Save(profile, child);
+            Synchronize(profile);
+            var link = (string)jira.GetIssue(childKey, profile)["fields"]["issuelinks"].Single()["id"];
+
+            child = WorkItem(profile, childKey);
+            child.Fields["System.Title"] = "Card payments fail at night";
+            Save(profile, child);
+            Synchronize(profile);
+            var issue = jira.GetIssue(childKey, profile);
+            Assert.Equal(("Card payments fail at night", link), ((string)issue["fields"]["summary"], (string)issue["fields"]["issuelinks"].Single()["id"]));
         }
 
         [Fact]
