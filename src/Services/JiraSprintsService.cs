@@ -304,9 +304,7 @@ namespace synchronizer.Services
 
         public List<JiraGhSprint> GetAllGhSprints(SyncProfile syncProfile)
         {
-            // ShouldBeRecached returning true is treated here as "cache still usable", so the
-            // cached list is returned.
-            if (_ghSprintsCache.ContainsKey(syncProfile.Guid) && _ghSprintsCache[syncProfile.Guid].ShouldBeRecached(MaxCacheAgeInSeconds))
+            if (_ghSprintsCache.ContainsKey(syncProfile.Guid) && !_ghSprintsCache[syncProfile.Guid].ShouldBeRecached(MaxCacheAgeInSeconds))
             {
                 var cacheAge = _ghSprintsCache[syncProfile.Guid].GetCacheAgeInSeconds();
                 // The cache age is shown in seconds below 180 and in whole minutes above that.

@@ -28,7 +28,7 @@ namespace synchronizer.Utils
             Value = value;
             systemClock = new DefaultSystemClock();
             appSettings = ConfigurationManager.AppSettings;
-            UpdateTime = systemClock.UtcNow.Date;
+            UpdateTime = systemClock.UtcNow.UtcDateTime;
         }
 
         public int GetCacheAgeInSeconds()

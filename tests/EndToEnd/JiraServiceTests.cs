@@ -1,5 +1,9 @@
+using System.Collections.Specialized;
 using System.Linq;
 using System.Threading;
+using System.Web.Mvc;
+using System.Web.Routing;
+using synchronizer.Controllers;
 using synchronizer.Domain.Entity;
 using synchronizer.Exceptions;
 using synchronizer.Services;
@@ -52,6 +56,37 @@ namespace synchronizer.Tests.EndToEnd
                 var comment = issue["fields"]["comment"]["comments"].Single(c => (int)c["id"] == commentId);
                 Assert.Equal("Renewal <b>ordered</b> (from TFS)", (string)comment["body"]);
             }
+        }
+
+        [Fact]
+        public void SprintsComeFromTheCacheUntilItIsCleared()
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+            var sprints = standIns.Container.Resolve<JiraSprintsService>();
+            sprints.GetAllGhSprints(profile);
+            standIns.Log.Clear();
+
+            Assert.Equal(3, sprints.GetAllGhSprints(profile).Count);
+            Assert.Contains(standIns.Log.GetEvents(), e => e.RenderedMessage.StartsWith("Getting sprints from cache"));
+
+            var tfs = standIns.Container.Resolve<TfsController>();
+            tfs.ControllerContext = new ControllerContext(new Context(new NameValueCollection { { "guid", profile.Guid.ToString() } }), new RouteData(), tfs);
+            tfs.ClearJiraSprintsCache();
+            standIns.Log.Clear();
+            sprints.GetAllGhSprints(profile);
+            Assert.Contains(standIns.Log.GetEvents(), e => e.RenderedMessage.StartsWith("Retrieving sprints from JIRA"));
+        }
+
+        [Fact]
+        public void FieldMetadataIsFetchedOnceWithinItsFiveMinutes()
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+            jira.ClearFieldsMetadataCache(profile);
+            standIns.Log.Clear();
+
+            jira.GetCachedFieldsMetadata(profile);
+            jira.GetCachedFieldsMetadata(profile);
+            Assert.Single(standIns.Log.GetEvents(), e => e.RenderedMessage == "Fetching new FieldsMetadata");
         }
 
         [Fact]
