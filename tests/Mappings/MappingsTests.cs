@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Web.Http;
+using System.Web.Mvc;
+using System.Web.Routing;
 using Newtonsoft.Json.Linq;
 using synchronizer.App_Start;
+using synchronizer.Controllers;
 using synchronizer.Domain.Entity;
 using synchronizer.Tests.EndToEnd;
 using synchronizer.Tfs4jira2.Models;
@@ -61,6 +66,35 @@ namespace synchronizer.Tests.Mappings
         private List<HealthCheckResultGroup> HealthCheck(SyncProfile profile)
         {
             return (List<HealthCheckResultGroup>)standIns.Container.Resolve<MvcProfilesController>().HealthCheck(profile.Guid.ToString()).Data;
+        }
+
+        /// <summary>The TFS side of a field mapping as the mapping dialog reads it (Tfs/GetMapping).</summary>
+        private JToken TfsFieldMeta(SyncProfile profile, FieldMapping mapping)
+        {
+            var tfs = standIns.Container.Resolve<TfsController>();
+            var form = new NameValueCollection { { "guid", profile.Guid.ToString() }, { "mappingid", mapping.Id.ToString() } };
+            tfs.ControllerContext = new ControllerContext(new Context(form), new RouteData(), tfs);
+            var result = JObject.FromObject(tfs.GetMapping(CancellationToken.None).Data);
+            Assert.True((bool)result["success"], (string)result["error"]);
+            return result["data"]["tfsFieldMeta"];
+        }
+
+        [Fact]
+        public void RestAreaValuesReadAsTheWorkItemsHoldThem()
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, true);
+            var mapping = standIns.Profiles.AddMapping(profile, "components", "System.AreaPath", CancellationToken.None);
+
+            Assert.Equal(new[] { @"Alpha\Backend", @"Alpha\Frontend" }, TfsFieldMeta(profile, mapping)["AllowedValues"].Select(v => (string)v["Value"]));
+        }
+
+        [Fact]
+        public void TheObjectModelOffersRaiseErrorOnce()
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+
+            var options = TfsFieldMeta(profile, profile.FieldMappings.Single(m => m.TfsField == "System.State"))["AllowedDefaultValuesWithLabels"];
+            Assert.Single(options, o => (string)o["Value"] == "-error-");
         }
 
         [Fact]

@@ -70,9 +70,8 @@ namespace synchronizer.Connectors.Tfs.Soap.Sources
                             Type = fieldDefinition.FieldType.ToString(),
                             IsUserNameField = fieldDefinition.IsUserNameField
                         };
+                        AddRaiseErrorOption(tfsFieldName, meta);
                     }
-
-                    AddRaiseErrorOption(tfsFieldName, meta);
 
                     // Tree path, Boolean and work item type fields return on the first match, so
                     // no values are merged from other types.

@@ -65,10 +65,9 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.IterationPathSource
                 {
                     foreach (var child in rootNode.Children)
                     {
-                        // Drops the leading backslash and the "\Iteration\" segment, so
-                        // "\Proj\Iteration\S1" becomes "Proj\S1". Area paths keep their "\Area\"
-                        // segment.
-                        var path = $"{child.Path.TrimStartBackSlash().Replace(@"\Iteration\", @"\")}";
+                        // Drops the leading backslash and the "\Iteration\" or "\Area\" segment,
+                        // so "\Proj\Iteration\S1" becomes "Proj\S1" and "\Proj\Area\A1" "Proj\A1".
+                        var path = $"{child.Path.TrimStartBackSlash().Replace(@"\Iteration\", @"\").Replace(@"\Area\", @"\")}";
                         pathNodes.Add(new ValueWithLabel(path));
 
                         FillTreePathNodesRecursively(child, pathNodes);
