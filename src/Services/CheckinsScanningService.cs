@@ -678,9 +678,9 @@ namespace synchronizer.Services
                 }
             }
             Log.Debug("Load changesets for issue(s) " + keys + " finished");
-            // The merged list is ordered by TfsId. Each issue's own list from
-            // LoadChangesetsForIssue is ordered by Date instead.
-            return result.OrderByDescending(chset => chset.TfsId);
+            // The merged list is ordered by Date, newest first, like each issue's own list from
+            // LoadChangesetsForIssue.
+            return result.OrderByDescending(chset => chset.Date);
         }
 
         private async Task<IEnumerable<TfsChangeSet>> LoadChangesetsForIssue(string issueKey, Guid configGuid, bool onlyAssociatedThroughSyncedWorkItem, CancellationToken cancellationToken)

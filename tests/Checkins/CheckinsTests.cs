@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
@@ -11,9 +12,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using synchronizer.Client;
 using synchronizer.Controllers;
+using synchronizer.Domain.Entity;
 using synchronizer.Domain.scan;
 using synchronizer.Models.Git;
 using synchronizer.Services;
+using synchronizer.Tests.EndToEnd;
+using Unity;
 using Xunit;
 using GitChange = synchronizer.Models.Git.Change;
 
@@ -166,6 +170,86 @@ namespace synchronizer.Tests.Checkins
             public IEnumerable<Repository> FetchRepositories(TfsRepository tfsRepository) => new Repository[0];
 
             public IEnumerable<Branch> FetchBranchList(TfsRepository tfsRepository) => new Branch[0];
+        }
+    }
+
+    /// <summary>
+    /// Check-ins scanned from the TFS stand-in (its TFVC changesets and git pushes) by the scanning
+    /// service the program wires, and served for Jira issues.
+    /// </summary>
+    [Collection("StandIns")]
+    public class StandInCheckinsTests
+    {
+        private readonly StandIns standIns;
+        private readonly CheckinsScanningService service;
+
+        public StandInCheckinsTests(StandIns standIns)
+        {
+            this.standIns = standIns;
+            service = (CheckinsScanningService)standIns.Container.Resolve<ICheckinsScanningService>();
+        }
+
+        /// <summary>A check-ins configuration for the Jira URL with the TFVC repository of the profile's collection.</summary>
+        private JiraCheckinsScanConfig Configuration(string jiraUrl, SyncProfile profile)
+        {
+            var guid = service.Add(new JiraCheckinsScanConfig { JiraUrl = jiraUrl, CryptoKey = new CryptoService().GenerateKey("add-on password") });
+            service.AddTfsRepoCopiedFrom(service.FindFor(guid.ToString()), profile, false);
+            return service.FindFor(guid.ToString());
+        }
+
+        /// <summary>A scan pass of the scheduler, as if the minute since the last pass were over.</summary>
+        private void Scan()
+        {
+            typeof(CheckinsScanningService).GetField("_lastScan", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, DateTime.MinValue);
+            service.MaybeRunAll();
+            service.FetchCommitDetailsForAllRepositories();
+        }
+
+        /// <summary>The ids of the check-ins served for the issue keys, as Checkins/GetIssueChangesetsAuthorized serves them.</summary>
+        private IEnumerable<string> ChangesetIds(string jiraUrl, string keys, bool associated)
+        {
+            object answer = service.GetChangesetsForIssues(jiraUrl, keys, associated, CancellationToken.None).Result;
+            return JObject.FromObject(answer)["changeSets"]["changeSets"].Select(c => (string)c["id"]);
+        }
+
+        [Fact]
+        public void TheObjectModelGivesTheChangesetLinkedToTheWorkItemOfAnIssue()
+        {
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+            Configuration(standIns.JiraUrl, profile);
+            Scan();
+            string key;
+            using (var context = standIns.Context(profile))
+            {
+                // Work item 2 is linked to changeset 3; synchronized, it gets an issue.
+                var item = context.TfsConnector.GetItemsSource().GetItem(2, CancellationToken.None).Result;
+                key = standIns.Container.Resolve<IJiraService>().CreateJiraIssueFromTfs(item, true, out _, context, CancellationToken.None);
+            }
+            standIns.Profiles.SetEnabled(profile, true);
+            try
+            {
+                Assert.Equal(new[] { "3" }, ChangesetIds(standIns.JiraUrl, key, true));
+            }
+            finally
+            {
+                standIns.Profiles.SetEnabled(profile, false);
+            }
+        }
+
+        [Fact]
+        public void CheckinsOfSeveralIssuesComeNewestFirst()
+        {
+            var jiraUrl = $"http://jira-{Guid.NewGuid():N}.test";
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+            service.AddTfsRepo(Configuration(jiraUrl, profile).Guid.ToString(), new TfsRepository
+            {
+                Guid = Guid.NewGuid(), Url = standIns.TfsUrl, UserName = "admin", Password = "admin", Domain = "FABRIKAM", GitRepo = true, GitProject = "Alpha",
+                GitRepoName = "alpha-web", StartRevision = 1, ScanSize = 100, MaxScannedFiles = 30, GitStartDate = new DateTime(2024, 1, 1)
+            });
+            Scan();
+
+            // Changeset 3 (2024-01-12) and commit 9c1185a (2024-02-01) name ALPHA-2.
+            Assert.Equal(new[] { "9c1185a5c5e9fc54612808977ee8f548b2258d31", "3" }, ChangesetIds(jiraUrl, "ALPHA-2,DEMO-1", false));
         }
     }
 }

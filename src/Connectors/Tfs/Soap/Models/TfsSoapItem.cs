@@ -82,9 +82,14 @@ namespace synchronizer.Connectors.Tfs.Soap.Models
 
         public static implicit operator WorkItem(TfsSoapItem tfsSoapItem) => tfsSoapItem.workItem;
 
+        /// <summary>
+        /// Artifact URIs read vstfs:///{tool}/{artifact type}/{id}, so "Changeset" gives the
+        /// vstfs:///VersionControl/Changeset/ links and "Commit" the vstfs:///Git/Commit/ ones.
+        /// </summary>
         public IEnumerable<string> GetExternalLinks(string linkType)
         {
-            return Enumerable.Empty<string>();
+            return workItem.Links.OfType<ExternalLink>().Select(link => link.LinkedArtifactUri)
+                .Where(uri => uri.Split('/').ElementAtOrDefault(4) == linkType);
         }
 
         /// <summary>
