@@ -99,7 +99,7 @@ namespace synchronizer.Controllers
 						ProfileConfigurationAnalyticsService.ManualProfileEdit();
 					}
 
-					ViewBag.FieldMetaSource = TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(profile));
+					ViewBag.FieldMetaSource = profile == null ? null : TfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(profile));
 					return View("SyncProfile", profile == null
 					                           	? new SyncProfileErrorModel("Profile not found")
 					                           	: new SyncProfileErrorModel(profile, profile.SynchronizationErrors.Count));
@@ -513,7 +513,7 @@ namespace synchronizer.Controllers
 			profile.HostedTfs = request.Form["hostedtfs"] != null && request.Form["hostedtfs"].Equals("true");
 			profile.UseTfsHistory = request.Form["usehistory"] != null && request.Form["usehistory"].Equals("true");
 
-			profile.TfsJiraReporter = request.Form["tfsjirareporter"];
+			profile.TfsJiraReporter = request.Form["tfsjirareporter"].IsNullOrEmpty() ? null : request.Form["tfsjirareporter"];
 
 			profile.TfsProject = request.Form["tfsproject"];
 

@@ -232,6 +232,7 @@ namespace synchronizer.Services
 
         public void Add(SyncProfile profile)
         {
+            CreateUserMappingsConfigurationIfNeeded(profile);
             using (var context = GetContext())
             {
                 context.Profiles.Add(profile);

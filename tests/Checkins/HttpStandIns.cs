@@ -3,7 +3,7 @@ using System.Web;
 
 namespace synchronizer.Tests
 {
-    /// <summary>The HTTP context a controller action reads in the tests: the posted form, the response status and MapPath.</summary>
+    /// <summary>The HTTP context a controller action reads in the tests: the posted form (also unvalidated), an empty query string and session, the response status and MapPath.</summary>
     internal class Context : HttpContextBase
     {
         private readonly HttpRequestBase request;
@@ -22,11 +22,36 @@ namespace synchronizer.Tests
 
         public override HttpServerUtilityBase Server => server;
 
+        public override HttpSessionStateBase Session { get; } = new EmptySession();
+
+        private class EmptySession : HttpSessionStateBase
+        {
+            public override object this[string name] { get => null; set { } }
+        }
+
         private class FormRequest : HttpRequestBase
         {
             private readonly NameValueCollection form;
 
             public FormRequest(NameValueCollection form)
+            {
+                this.form = form;
+            }
+
+            public override NameValueCollection Form => form;
+
+            public override NameValueCollection QueryString { get; } = new NameValueCollection();
+
+            public override string this[string key] => form[key];
+
+            public override UnvalidatedRequestValuesBase Unvalidated => new UnvalidatedForm(form);
+        }
+
+        private class UnvalidatedForm : UnvalidatedRequestValuesBase
+        {
+            private readonly NameValueCollection form;
+
+            public UnvalidatedForm(NameValueCollection form)
             {
                 this.form = form;
             }

@@ -68,13 +68,19 @@ namespace synchronizer.Tests.Mappings
             return (List<HealthCheckResultGroup>)standIns.Container.Resolve<MvcProfilesController>().HealthCheck(profile.Guid.ToString()).Data;
         }
 
+        /// <summary>TfsController as the pages call it, with the form they post.</summary>
+        private TfsController Tfs(NameValueCollection form)
+        {
+            var tfs = standIns.Container.Resolve<TfsController>();
+            tfs.ControllerContext = new ControllerContext(new Context(form), new RouteData(), tfs);
+            return tfs;
+        }
+
         /// <summary>The TFS side of a field mapping as the mapping dialog reads it (Tfs/GetMapping).</summary>
         private JToken TfsFieldMeta(SyncProfile profile, FieldMapping mapping)
         {
-            var tfs = standIns.Container.Resolve<TfsController>();
             var form = new NameValueCollection { { "guid", profile.Guid.ToString() }, { "mappingid", mapping.Id.ToString() } };
-            tfs.ControllerContext = new ControllerContext(new Context(form), new RouteData(), tfs);
-            var result = JObject.FromObject(tfs.GetMapping(CancellationToken.None).Data);
+            var result = JObject.FromObject(Tfs(form).GetMapping(CancellationToken.None).Data);
             Assert.True((bool)result["success"], (string)result["error"]);
             return result["data"]["tfsFieldMeta"];
         }
@@ -160,6 +166,32 @@ namespace synchronizer.Tests.Mappings
 
             Assert.Equal(new[] { "Jira connection", "Jira user account", "TFS connection", "TFS user credentials" }, groups.Select(g => g.Name));
             Assert.All(groups, g => Assert.Equal(Status.Ok, g.Status));
+        }
+
+        [Fact]
+        public void AProfileMadeOnTheOnePageFormWithoutAReporterPassesItsDetailsAndTakesUserMappings()
+        {
+            var form = new NameValueCollection
+            {
+                { "name", "one page" }, { "interval", "60" }, { "jiraurl", standIns.JiraUrl }, { "jirauser", "admin" }, { "jirapassword", "admin" },
+                { "jiraproject", "DEMO" }, { "jiratfscfid", "customfield_10100" }, { "tfsurl", standIns.TfsUrl }, { "tfsuser", "admin" },
+                { "tfsdomain", "FABRIKAM" }, { "tfspassword", "admin" }, { "tfscollectionid", StandIns.TfsCollectionId },
+                { "tfsproject", StandIns.AlphaProjectId }, { "tfsjiracfname", "Custom.JiraIssue" }, { "hostedtfs", "false" }, { "tfsjirareporter", "" }
+            };
+            var created = JObject.FromObject(Tfs(form).AddNewSyncProfile(CancellationToken.None).Data);
+            Assert.True((bool)created["success"], (string)created["error"]);
+            var guid = (string)created["guid"];
+
+            var details = JObject.FromObject(Tfs(new NameValueCollection { { "guid", guid } }).GetProfileDetails(CancellationToken.None).Data);
+            Assert.True((bool)details["success"], (string)details["error"]);
+            Call(HttpMethod.Post, guid + "/mappings/users", new { JiraUserKey = "jdoe", JiraUserValue = "John Doe", TfsUserKey = "John Doe", TfsUserValue = "John Doe" });
+        }
+
+        [Fact]
+        public void TheProfilePageOfAnUnknownProfileSaysSo()
+        {
+            var page = (ViewResult)Tfs(new NameValueCollection()).Index(Guid.NewGuid().ToString(), CancellationToken.None);
+            Assert.Equal("Profile not found", ((Models.SyncProfileErrorModel)page.Model).Error);
         }
 
         [Fact]
