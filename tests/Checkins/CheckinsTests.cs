@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Web;
@@ -221,8 +222,15 @@ namespace synchronizer.Tests.Checkins
             string key;
             using (var context = standIns.Context(profile))
             {
-                // Work item 2 is linked to changeset 3; synchronized, it gets an issue.
-                var item = context.TfsConnector.GetItemsSource().GetItem(2, CancellationToken.None).Result;
+                // A task of its own linked to changeset 3, as seed work item 2 is (other tests' synchronizations may
+                // remove that one); synchronized, it gets an issue.
+                var operations = new object[]
+                {
+                    new { op = "add", path = "/fields/System.Title", value = "Payment form" },
+                    new { op = "add", path = "/relations/-", value = new { rel = "ArtifactLink", url = "vstfs:///VersionControl/Changeset/3", attributes = new { name = "Fixed in Changeset" } } }
+                };
+                var id = (int)standIns.Tfs(HttpMethod.Post, "DefaultCollection/Alpha/_apis/wit/workitems/$Task", operations)["id"];
+                var item = context.TfsConnector.GetItemsSource().GetItem(id, CancellationToken.None).Result;
                 key = standIns.Container.Resolve<IJiraService>().CreateJiraIssueFromTfs(item, true, out _, context, CancellationToken.None);
             }
             standIns.Profiles.SetEnabled(profile, true);

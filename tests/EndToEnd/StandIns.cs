@@ -147,10 +147,15 @@ namespace synchronizer.Tests.EndToEnd
         }
 
         /// <summary>A call to the Jira stand-in as a Jira user would make it (admin/admin).</summary>
-        public JToken Jira(HttpMethod method, string path, object body = null)
+        public JToken Jira(HttpMethod method, string path, object body = null) => Call(method, JiraUrl + "/rest/api/2/" + path, body);
+
+        /// <summary>A call to the TFS stand-in's REST API as a TFS user would make it (admin/admin).</summary>
+        public JToken Tfs(HttpMethod method, string path, object body = null) => Call(method, TfsUrl + "/" + path, body);
+
+        private static JToken Call(HttpMethod method, string url, object body)
         {
             using (var client = new HttpClient())
-            using (var request = new HttpRequestMessage(method, JiraUrl + "/rest/api/2/" + path))
+            using (var request = new HttpRequestMessage(method, url))
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:admin")));
                 request.Headers.Add("X-Atlassian-Token", "nocheck");
@@ -165,7 +170,7 @@ namespace synchronizer.Tests.EndToEnd
                 using (var response = client.SendAsync(request).Result)
                 {
                     var text = response.Content.ReadAsStringAsync().Result;
-                    Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+                    Assert.True(response.IsSuccessStatusCode, $"{method} {url}: {(int)response.StatusCode} {text}");
                     return text.Length == 0 ? null : JToken.Parse(text);
                 }
             }
