@@ -3,7 +3,7 @@ using System.Web;
 
 namespace synchronizer.Tests
 {
-    /// <summary>The HTTP context a controller action reads in the tests: the posted form (also unvalidated), an empty query string and session, the response status and MapPath.</summary>
+    /// <summary>The HTTP context a controller action reads in the tests: the posted form (also unvalidated and as the parameters), an empty query string and session, the response status and MapPath.</summary>
     internal class Context : HttpContextBase
     {
         private readonly HttpRequestBase request;
@@ -39,6 +39,8 @@ namespace synchronizer.Tests
             }
 
             public override NameValueCollection Form => form;
+
+            public override NameValueCollection Params => form;
 
             public override NameValueCollection QueryString { get; } = new NameValueCollection();
 

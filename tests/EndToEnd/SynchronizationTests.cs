@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
-using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Newtonsoft.Json;
@@ -272,7 +271,7 @@ namespace synchronizer.Tests.EndToEnd
             {
                 values[parameter.Name] = parameter.Value;
             }
-            controller.ControllerContext = new ControllerContext(new Http(values), new RouteData(), controller);
+            controller.ControllerContext = new ControllerContext(new Context(values), new RouteData(), controller);
             return controller;
         }
 
@@ -283,30 +282,6 @@ namespace synchronizer.Tests.EndToEnd
                 JsonSerializer.Create(new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
             Assert.True((bool)result["Success"], (string)result["ErrorMessage"]);
             return (JArray)result["Data"];
-        }
-
-        private class Http : HttpContextBase
-        {
-            private readonly Request request;
-
-            public Http(NameValueCollection parameters)
-            {
-                request = new Request(parameters);
-            }
-
-            public override HttpRequestBase Request => request;
-        }
-
-        private class Request : HttpRequestBase
-        {
-            private readonly NameValueCollection parameters;
-
-            public Request(NameValueCollection parameters)
-            {
-                this.parameters = parameters;
-            }
-
-            public override NameValueCollection Params => parameters;
         }
     }
 }
