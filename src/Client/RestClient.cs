@@ -47,8 +47,8 @@ namespace synchronizer.Client
 
         public JsonReader Put(string url, object requestData = null, IAuthentication authentication = null)
         {
-            // requestData is not passed on, so the request is sent with no body.
-            var responseStream = Request(HttpMethod.PUT, url, null, null, authentication);
+            // requestData is passed on and sent as the JSON body.
+            var responseStream = Request(HttpMethod.PUT, url, requestData, null, authentication);
             return new JsonTextReader(new StreamReader(responseStream));
         }
 
