@@ -47,7 +47,7 @@ namespace synchronizer.Client
             var fromDate = newerThan?.ToString(REST_DATE_FORMAT) ?? "";
             var toDate = olderThan?.ToString(REST_DATE_FORMAT) ?? "";
 
-            var url = tfsRepository.Url.TrimEndingSlash() + $"{tfsRepository.GitRepoCollection}/_apis/git" + $"/repositories/{tfsRepository.GitRepoId}/pushes?fromdate={fromDate}&todate={toDate}&$top={pushesLimit}";
+            var url = tfsRepository.Url.TrimEndingSlash() + $"{tfsRepository.GitRepoCollection}/_apis/git" + $"/repositories/{tfsRepository.GitRepoId}/pushes?fromdate={Uri.EscapeDataString(fromDate)}&todate={Uri.EscapeDataString(toDate)}&$top={pushesLimit}";
             Log.DebugFormat("Fetching pushes fromDate: {0}, toDate: {1}, pushesLimit: {2}", fromDate, toDate, pushesLimit);
 
             using (var reader = this.RestClient.Get(url, BasicAuth.Create(tfsRepository.UserName, tfsRepository.Password, tfsRepository.Domain)))
