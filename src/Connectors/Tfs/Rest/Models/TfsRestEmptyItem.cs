@@ -56,11 +56,11 @@ namespace synchronizer.Connectors.Tfs.Rest.Models
         }
 
         /// <summary>
-        /// This throws a NullReferenceException, because versionControlLinkCollection is never
+        /// This returns no links, because versionControlLinkCollection is never
         /// assigned in this class.
         /// </summary>
         public IEnumerable<string> GetExternalLinks(string linkType)
-            => versionControlLinkCollection.Links.ContainsKey(linkType) ?
+            => versionControlLinkCollection?.Links.ContainsKey(linkType) == true ?
                     versionControlLinkCollection.Links[linkType] :
                     Enumerable.Empty<string>();
 
