@@ -120,7 +120,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Models
                 throw new KeyNotFoundException($"Field {fieldName} was not found among WorkItem fields");
             }
 
-            return fields.TryGetValue(fieldName, out object value) ? value : string.Empty;
+            return fields.TryGetValue(workItemTypeFields[fieldName].ReferenceName, out object value) ? value : string.Empty;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Models
                 throw new KeyNotFoundException($"Field {fieldName} was not found among WorkItem fields");
             }
 
-            fields[fieldName] = value;
+            fields[workItemTypeFields[fieldName].ReferenceName] = value;
         }
 
         private void ThrowIfFetchWasNotInvoked()
