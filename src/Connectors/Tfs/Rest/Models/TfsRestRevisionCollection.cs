@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace synchronizer.Connectors.Tfs.Rest.Models
 {
     /// <summary>
-    /// Full revision history of one work item, filled in a single call. Enumerating before Fetch
+    /// Full revision history of one work item, filled by one Fetch. Enumerating before Fetch
     /// throws rather than yielding nothing.
     /// </summary>
     public class TfsRestRevisionCollection : IFetchableRevisionCollection
@@ -53,12 +53,21 @@ namespace synchronizer.Connectors.Tfs.Rest.Models
 
         public async Task Fetch(CancellationToken cancellationToken)
         {
-            // With null top and skip the server picks the page size, so very long histories may
-            // come back shortened.
-            List<WorkItem> result = await safeVssConnection
-                .GetClient<WorkItemTrackingHttpClient>()
-                .GetRevisionsAsync(workItemId, default(int?), default(int?), default(WorkItemExpand?), null, cancellationToken)
-                .ConfigureAwait(false);
+            // With null top the server picks the page size, so pages are read until an empty one.
+            List<WorkItem> result = new List<WorkItem>();
+            while (true)
+            {
+                List<WorkItem> page = await safeVssConnection
+                    .GetClient<WorkItemTrackingHttpClient>()
+                    .GetRevisionsAsync(workItemId, default(int?), result.Count, default(WorkItemExpand?), null, cancellationToken)
+                    .ConfigureAwait(false);
+                if (page == null || page.Count == 0)
+                {
+                    break;
+                }
+
+                result.AddRange(page);
+            }
             // Kept in the order the server returned them.
             revisions = result
                 .Select(workItem => new TfsRestRevision(workItem.Id, workItem.Fields))
