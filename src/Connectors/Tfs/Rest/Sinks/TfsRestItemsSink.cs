@@ -82,8 +82,8 @@ namespace synchronizer.Connectors.Tfs.Rest.Sinks
                     var patch = patchBuilder.CreateCommentPatch(commentToCreate);
                     await UpdateWorkItem(item, cancellationToken, patch).ConfigureAwait(false);
 
-                    // item.Revision comes from UpdateWorkItem. That method swallows errors, so a
-                    // failed update still yields a result carrying the previous revision.
+                    // item.Revision comes from UpdateWorkItem. That method throws on errors, so a
+                    // failed update yields no result.
                     createCommentResults.Add(new CreateCommentResult(commentToCreate, item.Revision));
                 }
                 catch (Exception e)
@@ -146,7 +146,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Sinks
         }
 
         /// <summary>
-        /// Errors here are logged and swallowed, so callers cannot tell that the update failed. The
+        /// Errors here are logged and rethrown as a SynchronizationException. The
         /// cast requires a TfsRestItem.
         /// </summary>
         private async Task UpdateWorkItem(IItem item, CancellationToken cancellationToken, JsonPatchDocument patch)
@@ -163,6 +163,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Sinks
             catch (Exception e)
             {
                 Log.Error($"Error updating work item #{item.Id}", e);
+                throw new SynchronizationException($"Error updating work item #{item.Id}", e);
             }
         }
         #endregion
