@@ -54,7 +54,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
         {
             // Exact, case-sensitive match on the mail address.
             var graphUser = graphUsers.Value
-                .Find(user => user.MailAddress.Equals(emailAddress));
+                .Find(user => user.MailAddress != null && user.MailAddress.Equals(emailAddress));
 
             return graphUser.Match(user => new TfsUserIdentity(user, true), () => throw new IdentityNotFoundException($"Could not find TFS user matching Jira email address of {emailAddress}"));
         }
@@ -65,12 +65,25 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
         }
 
         /// <summary>
-        /// Reads only the response returned by ListUsersAsync; no continuation token is requested.
+        /// Reads every page returned by ListUsersAsync, following the continuation token.
         /// </summary>
         private ReadOnlyCollection<GraphUser> PagedGraphUsersFactory()
         {
-            var response = graphClient.ListUsersAsync().SynchronouslyGetResult();
-            return response.GraphUsers.ToList().AsReadOnly();
+            var users = new List<GraphUser>();
+            string continuationToken = null;
+            do
+            {
+                var response = graphClient.ListUsersAsync(continuationToken: continuationToken).SynchronouslyGetResult();
+                if (response.GraphUsers != null)
+                {
+                    users.AddRange(response.GraphUsers);
+                }
+
+                continuationToken = response.ContinuationToken?.FirstOrDefault();
+            }
+            while (!string.IsNullOrEmpty(continuationToken));
+
+            return users.AsReadOnly();
         }
     }
 }
