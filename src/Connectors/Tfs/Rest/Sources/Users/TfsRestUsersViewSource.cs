@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using synchronizer.Connectors.Tfs.Sources.Users;
 using synchronizer.Extensions;
@@ -28,12 +29,19 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
 
         protected override IEnumerable<TfsUserIdentity> FindAllAllowedUserIdentities(CancellationToken cancellationToken)
         {
-            // Only the first page is read: the continuation token in the result is never followed,
-            // so users beyond that page are not returned.
-            PagedGraphUsers pagedGraphUsers = safeVssConnection.GetClient<GraphHttpClient>()
-                                                               .ListUsersAsync(null, null, null, cancellationToken)
-                                                               .SynchronouslyGetResult();
-            return GetAllowedIdentities(pagedGraphUsers.GraphUsers);
+            // Every page is read by following the continuation token in each result.
+            GraphHttpClient graphHttpClient = safeVssConnection.GetClient<GraphHttpClient>();
+            List<GraphUser> graphUsers = new List<GraphUser>();
+            string continuationToken = null;
+            do
+            {
+                PagedGraphUsers pagedGraphUsers = graphHttpClient.ListUsersAsync(null, continuationToken, null, cancellationToken)
+                                                                 .SynchronouslyGetResult();
+                graphUsers.AddRange(pagedGraphUsers.GraphUsers);
+                continuationToken = pagedGraphUsers.ContinuationToken?.FirstOrDefault();
+            }
+            while (!string.IsNullOrEmpty(continuationToken));
+            return GetAllowedIdentities(graphUsers);
         }
     }
 }
