@@ -215,6 +215,7 @@ namespace synchronizer.Controllers
             }
         }
 
+        [CustomAuthorize]
         public JsonResult TestNewTfsProfile()
         {
             try
