@@ -50,6 +50,7 @@ namespace synchronizer.Controllers
 		}
 		
 		// GET /home/exportsupportpackage
+		[CustomAuthorize]
 		public ActionResult ExportSupportPackage()
 		{
 			var memoryStream = new MemoryStream();
