@@ -27,6 +27,7 @@ namespace synchronizer.Controllers
         }
 
         [HttpGet]
+        [CustomAuthorize]
         public JsonResult HealthCheck(String guid)
         {
             SyncProfile syncProfile = SyncProfileService.Get(new Guid(guid));
@@ -45,6 +46,7 @@ namespace synchronizer.Controllers
         }
 
         [HttpPost]
+        [CustomAuthorize]
         [ActionName("HealthCheck")]
         public JsonResult HealthCheckPost(String guid)
         {
