@@ -423,6 +423,7 @@ namespace synchronizer.Domain.Entity
 
             SyncInterval = that.SyncInterval;
             State = that.State;
+            ErrorhandlingMode = that.ErrorhandlingMode;
 
             LastAttemptedScan = that.LastAttemptedScan;
             LastSuccessfulScan = that.LastSuccessfulScan;
