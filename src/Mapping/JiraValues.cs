@@ -39,7 +39,12 @@ namespace synchronizer.Mapping
                 var mainValue = jiraValue[fieldMeta.CompoundValueAttributeName].Value<string>();
                 if (fieldMeta.HasChildValue && jiraValue[fieldMeta.ChildValueAttributeName] != null)
                 {
-                    mainValue += " - " + jiraValue[fieldMeta.ChildValueAttributeName][fieldMeta.CompoundValueAttributeName].Value<string>();
+                    var childValue = jiraValue[fieldMeta.ChildValueAttributeName] as JObject;
+                    if (childValue == null || childValue[fieldMeta.CompoundValueAttributeName] == null)
+                    {
+                        return null;
+                    }
+                    mainValue += " - " + childValue[fieldMeta.CompoundValueAttributeName].Value<string>();
                 }
                 return mainValue;
             }
@@ -83,8 +88,14 @@ namespace synchronizer.Mapping
                 var mainValue = jiraValue["emailAddress"].Value<string>();
                 if (fieldMeta.HasChildValue && jiraValue[fieldMeta.ChildValueAttributeName] != null)
                 {
-                    // The child entry must itself be an object with an "emailAddress" attribute.
-                    mainValue += " - " + jiraValue[fieldMeta.ChildValueAttributeName]["emailAddress"].Value<string>();
+                    // A child entry that is not an object with an "emailAddress" attribute drops
+                    // the element.
+                    var childValue = jiraValue[fieldMeta.ChildValueAttributeName] as JObject;
+                    if (childValue == null || childValue["emailAddress"] == null)
+                    {
+                        return null;
+                    }
+                    mainValue += " - " + childValue["emailAddress"].Value<string>();
                 }
                 return mainValue;
             }
