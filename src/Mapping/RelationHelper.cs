@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using synchronizer.Connectors.Generic.Models;
 using synchronizer.Connectors.Tfs.Models.Links;
+using synchronizer.Connectors.Tfs.Rest;
 using synchronizer.Connectors.Tfs.Rest.Models.Links;
 using synchronizer.Domain;
 
@@ -35,7 +36,7 @@ namespace synchronizer.Mapping
             this.workItemHttpClient = workItemHttpClient;
             // Relation URLs are compared against this exact prefix, so it must match the format of
             // the URLs the server returns in relations.
-            workItemsEndpointUrl = $"{synchronizationProfile.TfsUrl}/{synchronizationProfile.TfsProject}/_apis/wit/workItems";
+            workItemsEndpointUrl = $"{TfsRestConnectionFactory.GetTfsDefaultCollectionUri(synchronizationProfile.TfsUrl)}/_apis/wit/workItems";
         }
 
         /// <summary>

@@ -514,8 +514,8 @@ namespace TfsServer
             string url = relation.Url;
             if (relation.TargetId != null)
             {
-                var target = collection.WorkItems.TryGetValue(relation.TargetId.Value, out var t) ? t : null;
-                url = target != null ? WorkItemUrl(target) : $"{collectionUrl}/_apis/wit/workItems/{relation.TargetId}";
+                // A relation names its target by the collection's work item URL, without the project.
+                url = $"{collectionUrl}/_apis/wit/workItems/{relation.TargetId}";
                 attributes["isLocked"] = false;
                 attributes["name"] = (string)RelationType(relation.Rel)?["name"];
             }
