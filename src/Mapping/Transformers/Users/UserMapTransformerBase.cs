@@ -55,7 +55,7 @@ namespace synchronizer.Mapping.Transformers.Users
         {
             // Null or empty input also lands here from IsSpecialValue, so it is handled like
             // "-empty-", not as an error.
-            if ("-empty-".Equals(userAsStringValue))
+            if (string.IsNullOrEmpty(userAsStringValue) || "-empty-".Equals(userAsStringValue))
             {
                 return PrepareEmptyUser();
             }
