@@ -101,7 +101,7 @@ namespace synchronizer.Mapping.Transformers.Users
         private JToken ProcessSpecialValue(string userAsStringValue, object tfsValue)
         {
             var userIdentityRef = tfsValue as IdentityRef;
-            var tfsDisplayName = userIdentityRef != null ? $"{userIdentityRef.DisplayName} <{userIdentityRef.UniqueName}>" : tfsValue.ToString();
+            var tfsDisplayName = userIdentityRef != null ? $"{userIdentityRef.DisplayName} <{userIdentityRef.UniqueName}>" : tfsValue?.ToString();
             return base.ProcessSpecialValue(userAsStringValue, tfsDisplayName);
         }
 
