@@ -172,14 +172,14 @@ namespace synchronizer.Mapping
 
         /// <summary>
         /// Skips internal marker fields, the work item type, fields the item lacks, and mappings
-        /// that only flow from Jira into TFS.
+        /// that only flow from TFS into Jira.
         /// </summary>
         private static bool ShouldBeIncluded(FieldMapping fieldMapping, IItem item)
         {
             return !fieldMapping.TfsField.StartsWith("###TFS4JIRA###")
                    && !"System.WorkItemType".Equals(fieldMapping.TfsField)
                    && item.Fields.Contains(fieldMapping.TfsField)
-                   && fieldMapping.MappingDirection != MappingDirection.JiraToTfs;
+                   && fieldMapping.MappingDirection != MappingDirection.TfsToJira;
         }
 
         private static bool IsFieldValueAmongAllowedValues(IItem item, FieldMapping fieldMapping, object field)

@@ -10,5 +10,10 @@ namespace synchronizer.Domain.Entity
         /// Only writes to TFS, on create and update.
         /// </summary>
         public const int JiraToTfs = 2;
+
+        /// <summary>
+        /// Only writes to Jira, on create and update.
+        /// </summary>
+        public const int TfsToJira = 1;
     }
 }
