@@ -122,7 +122,7 @@ namespace synchronizer.MarkupConverter.Converters
                     // by the trimmed title. Anything else becomes an attachment link.
                     if (imgNode != null && imgNode.GetAttributeValue("src", "").Contains("secure/") && title != "")
                     {
-                        return $"!{title.Trim()}|thumbnail!";
+                        return $"!{title.Substring(2, title.Length - 3)}|thumbnail!";
                     }
                     return $"[^{name}]";
                 }
