@@ -52,6 +52,7 @@ namespace synchronizer.Services
             CancellationToken cancellationToken)
         {
             string issueKey = jiraIssueModel.IssueKey;
+            List<KeyValuePair<int, int>> mappingsWithPostedComments = null;
 
             // A SynchronizationException is passed to the caller. Any other failure is only
             // logged, so the item's sync carries on without its comments.
@@ -86,6 +87,7 @@ namespace synchronizer.Services
                             // matters because the Jira to TFS pass below checks the same list,
                             // which keeps the new Jira comment from being copied back to TFS.
                             SaveTfsCommentToJira(workItemComment, workItem, jiraIssueModel, mappings, context);
+                            mappingsWithPostedComments = mappings;
                             commentsChanged = true;
                         }
                     }
@@ -123,6 +125,19 @@ namespace synchronizer.Services
             {
                 Log.Warn($"Failed to synchronize comments for issue {issueKey} and work item #{workItem.Id}");
                 Log.Debug(ex.Message, ex);
+
+                // Keep the pairs of comments already posted to Jira so they are not posted again.
+                if (mappingsWithPostedComments != null)
+                {
+                    try
+                    {
+                        jiraService.SaveCommentMappingFor(issueKey, mappingsWithPostedComments, context.SyncProfile);
+                    }
+                    catch (Exception saveEx)
+                    {
+                        Log.Debug(saveEx.Message, saveEx);
+                    }
+                }
             }
         }
 
@@ -224,7 +239,7 @@ namespace synchronizer.Services
                 Log.Debug($"Adding comment to TFS workitem #{workItem.Id} from JIRA issue {issueKey} comment #{jiraCommentId}");
 
                 var footer =
-                    $"{commentValueWithResolvedUsersEmails}<br>Comment Added in <a href=\"{commentLink}\">JIRA</a> by <a href=\"{jiraBrowseUri}/secure/ViewProfile.jspa?name={jiraCommentAuthor}\">{jiraCommentAuthorDisplayName}</a>";
+                    $"{commentValueWithResolvedUsersEmails}<br>Comment Added in <a href=\"{commentLink}\">JIRA</a> by <a href=\"{jiraBrowseUri}/secure/ViewProfile.jspa?name={Uri.EscapeDataString(jiraCommentAuthor ?? string.Empty)}\">{System.Net.WebUtility.HtmlEncode(jiraCommentAuthorDisplayName)}</a>";
 
                 workItem.CommentCollection.Add(new CommentToCreate(int.Parse(comment["id"].Value<string>()), footer));
             }
