@@ -440,14 +440,15 @@ namespace synchronizer.Services
                 context.SyncProfile.InitialSyncIssuesTotal = _initialSyncIssueKeys[context.SyncProfile.Guid].Count;
             }
 
-            var count = Math.Min(context.SyncProfile.InitialSyncIssuesTotal - context.SyncProfile.InitialSyncIssuesProcessed, 10);
+            var from = Math.Min(context.SyncProfile.InitialSyncIssuesProcessed, _initialSyncIssueKeys[context.SyncProfile.Guid].Count);
+            var count = Math.Min(_initialSyncIssueKeys[context.SyncProfile.Guid].Count - from, 10);
 
             // Takes a window of at most 10 keys starting at InitialSyncIssuesProcessed, so the
             // processed counter doubles as the cursor into the cached key list. Example: Total 25,
             // Processed 20 gives count = min(5, 10) = 5, keys 20..24. Each issue is fetched lazily
             // when the sequence is enumerated, and it is enumerated more than once (Any, Count,
             // filtering), so each enumeration repeats the GetIssue calls.
-            return _initialSyncIssueKeys[context.SyncProfile.Guid].GetRange(context.SyncProfile.InitialSyncIssuesProcessed, count).ToArray().Select(key => JiraService.GetIssue(key, context.SyncProfile));
+            return _initialSyncIssueKeys[context.SyncProfile.Guid].GetRange(from, count).ToArray().Select(key => JiraService.GetIssue(key, context.SyncProfile));
         }
 
         private ISet<string> ProcessUnlinkedIssue(SynchronizationContext context, string issueKey, CancellationToken cancellationToken)
