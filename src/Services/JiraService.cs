@@ -486,7 +486,7 @@ namespace synchronizer.Services {
                     }
                 }
             }
-            catch (WebException)
+            catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
             {
                 // A missing property is created empty so later saves and reads find it. The caller
                 // then gets an empty list.
