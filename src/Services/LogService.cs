@@ -47,7 +47,7 @@ namespace synchronizer.Services
             lock(this) {
                 // A loop rather than a single removal, so that lowering logSize trims the backlog
                 // down to the new limit in one call.
-                while (_entries.Count >= logSize)
+                while (_entries.Count > 0 && _entries.Count >= logSize)
                 {
                     _entries.RemoveAt(0);
                 }
