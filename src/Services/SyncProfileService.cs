@@ -1195,7 +1195,7 @@ namespace synchronizer.Services
                 if (issue != null)
                 {
                     var fieldValue = issue["fields"][context.SynchronizationProfile.JiraTfsCustomFieldId];
-                    if (fieldValue != null && fieldValue.HasValues)
+                    if (fieldValue != null && fieldValue.Type != JTokenType.Null)
                     {
                         workItemId = fieldValue.Value<int>();
                     }
