@@ -48,20 +48,20 @@ namespace synchronizer.Tfs4jira2.Models
         public Option<JiraUserInfo> FindByAccountId(string accountId)
         {
             if (accountId == null) { throw new ArgumentNullException($"{nameof(accountId)} argumment cannot be null"); }
-            // Reads without the lock, so a lookup can run during AddOrUpdate or Clear.
-            return usersByAccountId.GetValueOrDefault(accountId)?.Value;
+            // Reads under the lock, so a lookup cannot run during AddOrUpdate or Clear.
+            lock (collectionsAccessLock) { return usersByAccountId.GetValueOrDefault(accountId)?.Value; }
         }
 
         public Option<JiraUserInfo> FindByUsername(string username)
         {
             if (username == null) { throw new ArgumentNullException($"{nameof(username)} argumment cannot be null"); }
-            return usersByUsername.GetValueOrDefault(username)?.Value;
+            lock (collectionsAccessLock) { return usersByUsername.GetValueOrDefault(username)?.Value; }
         }
 
         public Option<JiraUserInfo> FindByEmail(string email)
         {
             if (email == null) { throw new ArgumentNullException($"{nameof(email)} argumment cannot be null"); }
-            return usersByEmail.GetValueOrDefault(email)?.Value;
+            lock (collectionsAccessLock) { return usersByEmail.GetValueOrDefault(email)?.Value; }
         }
 
         public void AddOrUpdate(JiraUserInfo jiraUserInfo)
