@@ -235,7 +235,16 @@ namespace synchronizer.Tfs4jira2.Services
         private static HealthCheckResultGroup CheckJiraVersion(WebResponse webResponse)
         {
             var hcResultGroup = new HealthCheckResultGroup("");
-            var responseJson = GetResponseBodyAsJson(webResponse);
+            JObject responseJson;
+            try
+            {
+                responseJson = GetResponseBodyAsJson(webResponse);
+            }
+            catch (JsonReaderException e)
+            {
+                Log.Warn("Could not parse server response while checking Jira version", e);
+                responseJson = null;
+            }
             var jiraVersion = responseJson?["version"]?.Value<string>();
 
             if (!string.IsNullOrEmpty(jiraVersion))
