@@ -28,8 +28,7 @@ namespace synchronizer.Tfs4jira2.Services
 
         private readonly JsonServiceWrapper jsonServiceWrapper;
         /// <summary>
-        /// A plain Dictionary with no lock, so concurrent calls on one instance can race when a
-        /// cache is created.
+        /// A plain Dictionary guarded by a lock on itself when a cache is looked up or created.
         /// </summary>
         private readonly Dictionary<string, JiraUsersCache> jiraUsersCaches;
 
@@ -94,11 +93,14 @@ namespace synchronizer.Tfs4jira2.Services
         private JiraUsersCache GetUsersCacheForProfile(SynchronizationProfile synchronizationProfile)
         {
             var groupingString = GetCacheGroupingString(synchronizationProfile);
-            if (!jiraUsersCaches.ContainsKey(groupingString))
+            lock (jiraUsersCaches)
             {
-                jiraUsersCaches[groupingString] = new JiraUsersCache();
+                if (!jiraUsersCaches.ContainsKey(groupingString))
+                {
+                    jiraUsersCaches[groupingString] = new JiraUsersCache();
+                }
+                return jiraUsersCaches[groupingString];
             }
-            return jiraUsersCaches[groupingString];
         }
 
         private string GetCacheGroupingString(SynchronizationProfile synchronizationProfile)
@@ -243,14 +245,6 @@ namespace synchronizer.Tfs4jira2.Services
 
         private string GetAssignableUsersEndpointUrl(SynchronizationProfile synchronizationProfile, int startAt)
         {
-            if (synchronizationProfile.JiraIsCloud)
-            {
-                return $"{synchronizationProfile.JiraUrl}/rest/api/latest/users/search?" +
-                       $"query=project={synchronizationProfile.JiraProject}" +
-                       $"&maxResults={MAX_NUMBER_OF_USERS_JIRA_CAN_RETURN}" +
-                       $"&startAt={startAt}&_={DateTime.Now.Ticks}";
-            }
-
             return $"{synchronizationProfile.JiraUrl}/rest/api/latest/user/assignable/search?" +
                    $"project={synchronizationProfile.JiraProject}" +
                    $"&maxResults={MAX_NUMBER_OF_USERS_JIRA_CAN_RETURN}" +
