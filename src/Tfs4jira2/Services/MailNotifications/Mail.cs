@@ -104,7 +104,7 @@ namespace synchronizer.Tfs4jira2.Services.MailNotifications
                 .ForEach(
                     loggingEventsBunch =>
                         errorsInHtmlList.Add(errorRowHtmlWithoutReplacedValues
-                            .Replace("{{DETAILS}}", loggingEventsBunch.Message.Truncate(ERROR_MESSAGE_MAXIMUM_LENGTH))
+                            .Replace("{{DETAILS}}", WebUtility.HtmlEncode(loggingEventsBunch.Message.Truncate(ERROR_MESSAGE_MAXIMUM_LENGTH)))
                             .Replace("{{LAST_OCCURENCE_DATETIME}}", loggingEventsBunch.LastOccurenceTime.ToString(DATE_TIME_FORMAT))
                             .Replace("{{NR_OF_OCCURENCES}}", loggingEventsBunch.MergedEventsCount.ToString())));
 
