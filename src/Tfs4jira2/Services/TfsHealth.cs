@@ -207,9 +207,17 @@ namespace synchronizer.Tfs4jira2.Services
                 return hcResultGroup;
             }
             
-            // The project listing is reached only after a successful login. Any exception it
-            // throws is not caught here.
-            var projectsListCheckResult = CheckTfsProjectsList(tfsCredentials); 
+            // The project listing is reached only after a successful login. An exception it
+            // throws is reported as an error entry.
+            HealthCheckResult projectsListCheckResult;
+            try
+            {
+                projectsListCheckResult = CheckTfsProjectsList(tfsCredentials);
+            }
+            catch (Exception e)
+            {
+                projectsListCheckResult = new HealthCheckResult("Get projects list", HealthCheckResult.HealtCheckStatus.Error, e.Message);
+            }
                 
             hcResultGroup.Add(projectsListCheckResult);
 
