@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using synchronizer.Domain.Entity;
@@ -30,7 +31,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
             
             // Only the first value is used, and the time part is discarded; parsing uses the
             // current culture.
-            return new JValue(DateTime.Parse(value.Value[0]).ToString(JiraDateFormat));
+            return new JValue(DateTime.Parse(value.Value[0], null, DateTimeStyles.AdjustToUniversal).ToString(JiraDateFormat));
         }
 
         private JToken GetEmptyJiraValue()
