@@ -57,7 +57,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
         private JToken JiraTimeTrackingValue(IntermediateFieldValue value, JiraFieldMeta fieldMeta)
         {
             // Hours to a minute string, e.g. "1.5" gives "90m"; only the first value is used.
-            string str = (double.Parse(value.Value[0], CultureInfo.InvariantCulture) * 60).ToString(CultureInfo.InvariantCulture) + "m";
+            string str = (double.Parse(value.Value[0], CultureInfo.InvariantCulture) * 60).ToString("0", CultureInfo.InvariantCulture) + "m";
 
             return ConvertTimeTrackingStringToJiraValue(str, fieldMeta);
         }
