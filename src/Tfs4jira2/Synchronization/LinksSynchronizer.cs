@@ -75,9 +75,8 @@ namespace synchronizer.Tfs4jira2.Synchronization
         }
 
         /// <summary>
-        /// Unlike the other constructor, this one leaves synchronizationContext and
-        /// itemsLinkEnricher unset, so Synchronize and PrepareJiraIssueLinks depend on fields that
-        /// stay null here.
+        /// Unlike the other constructor, this one leaves synchronizationContext unset, so
+        /// Synchronize uses its context argument in its place.
         /// </summary>
         public LinksSynchronizer(SyncProfile syncProfile,
             JiraSource jiraSource,
@@ -96,6 +95,8 @@ namespace synchronizer.Tfs4jira2.Synchronization
             this.jiraLinksSynchronizer = jiraLinksSynchronizer;
             this.tfsLinksSynchronizer = tfsLinksSynchronizer;
             synchronizationProfile = new SynchronizationProfile(syncProfile);
+            itemsLinkEnricher = new ItemsLinkEnricher(jiraSource,
+                new JiraSynchronizedWorkItemCaster(synchronizationProfile), new TfsSynchronizedIssueCaster());
             jiraLinksFilter = new JiraLinksFilter(jiraSource, synchronizationProfile);
             tfsLinksFilter = new TfsLinksFilter(itemsSource, synchronizationProfile);
         }
@@ -121,7 +122,7 @@ namespace synchronizer.Tfs4jira2.Synchronization
                 mergedItemsLinks = linksMergerer.Merge(context, mergeData, cancellationToken);
             LogLinksWhichRequireSynchronization(mergedItemsLinks);
             // The model is loaded after the merge and is returned even when no Jira link changes.
-            JiraIssueModel jiraIssueModel = jiraSource.GetIssueModel(issueKey, synchronizationContext);
+            JiraIssueModel jiraIssueModel = jiraSource.GetIssueModel(issueKey, synchronizationContext ?? context);
             // Jira is only touched when the profile allows that direction and at least one link is
             // to be created or removed.
             if (synchronizationProfile.ShouldSynchronizeToJira() && HaveSomeLinksToUpdateInJira(mergedItemsLinks))
@@ -130,11 +131,11 @@ namespace synchronizer.Tfs4jira2.Synchronization
                     synchronizationDirection);
             }
 
-            // The field synchronizationContext is passed here, not the context argument.
+            // The field synchronizationContext is passed here when set, else the context argument.
             if (synchronizationProfile.ShouldSynchronizeToTfs() && HaveSomeLinksToUpdateInTfs(mergedItemsLinks))
             {
                 tfsLinksSynchronizer.UpdateWorkItemLinks(workItem, mergedItemsLinks, synchronizationDirection,
-                    synchronizationContext, cancellationToken);
+                    synchronizationContext ?? context, cancellationToken);
             }
             return new Tuple<JiraIssueModel, IItem>(jiraIssueModel, workItem);
         }
