@@ -55,12 +55,12 @@ namespace synchronizer.Tfs4jira2.Synchronization.Mergerer
         }
 
         /// <summary>
-        /// Returns the result for the first Jira link that has no TFS counterpart, and only that
-        /// one. Each call therefore handles at most one unmatched Jira link; an empty list yields
-        /// an empty result.
+        /// Returns the combined result for every Jira link that has no TFS counterpart; an empty
+        /// list yields an empty result.
         /// </summary>
         private MergedItemsLinks FindJiraLinksWithoutPair(ItemsLinksMergeData itemsLinksMergeData)
         {
+            var mergedItemsLinks = new MergedItemsLinks();
             foreach (var jiraLinkModel in itemsLinksMergeData.JiraItemsLinks)
             {
                 var enrichedJiraLinkModel = itemsLinkEnricher.FillTfsWorkItemIds(jiraLinkModel);
@@ -79,11 +79,11 @@ namespace synchronizer.Tfs4jira2.Synchronization.Mergerer
                     Optional<ItemsLink>(enrichedJiraLinkModel), tfsLink, itemsLinksMergeData.IssueKey, itemsLinksMergeData.WorkItemId, synchronizationProfile);
                 if (tfsLink.IsNone)
                 {
-                    return FillListOfItemLinksToMergeBasedOnJira(itemsLinksMergeData, isItemsLinkKnown, enrichedJiraLinkModel);
+                    mergedItemsLinks.AddItemsLinks(FillListOfItemLinksToMergeBasedOnJira(itemsLinksMergeData, isItemsLinkKnown, enrichedJiraLinkModel));
                 }
             }
 
-            return new MergedItemsLinks();
+            return mergedItemsLinks;
         }
 
         /// <summary>
@@ -108,11 +108,12 @@ namespace synchronizer.Tfs4jira2.Synchronization.Mergerer
         }
 
         /// <summary>
-        /// Mirror of the Jira-side search: returns the result for the first TFS link with no Jira
-        /// counterpart, or an empty result.
+        /// Mirror of the Jira-side search: returns the combined result for every TFS link with no
+        /// Jira counterpart, or an empty result.
         /// </summary>
         private MergedItemsLinks FindTfsLinksWithoutPair(SynchronizationContext context, ItemsLinksMergeData itemsLinksMergeData, CancellationToken cancellationToken)
         {
+            var mergedItemsLinks = new MergedItemsLinks();
             foreach (var tfsLinkModel in itemsLinksMergeData.TfsItemsLinks)
             {
                 var enrichedTfsLinkModel = itemsLinkEnricher.FillJiraIssueKeys(context, tfsLinkModel, cancellationToken);
@@ -127,11 +128,11 @@ namespace synchronizer.Tfs4jira2.Synchronization.Mergerer
                     jiraLink, Optional<ItemsLink>(enrichedTfsLinkModel), itemsLinksMergeData.IssueKey, itemsLinksMergeData.WorkItemId, synchronizationProfile);
                 if (jiraLink.IsNone)
                 {
-                    return FillListOfItemLinksToMergeBasedOnTfs(itemsLinksMergeData, isItemsLinkKnown, enrichedTfsLinkModel);
+                    mergedItemsLinks.AddItemsLinks(FillListOfItemLinksToMergeBasedOnTfs(itemsLinksMergeData, isItemsLinkKnown, enrichedTfsLinkModel));
                 }
             }
 
-            return new MergedItemsLinks();
+            return mergedItemsLinks;
         }
 
         /// <summary>
