@@ -78,7 +78,7 @@ namespace synchronizer.Tfs4jira2.Synchronization.Model
                 return false;
             }
             // A null Value on the other side means identity comparison only; a null Value on this
-            // side with a non-null other throws.
+            // side with a non-null other is not equal.
             if (!(obj is IntermediateFieldValue other))
             {
                 return false;
@@ -86,6 +86,10 @@ namespace synchronizer.Tfs4jira2.Synchronization.Model
             if (other.Value == null)
             {
                 return Equals(TfsUserIdentity, other.TfsUserIdentity);
+            }
+            if (Value == null)
+            {
+                return false;
             }
             var otherRawValue = other.RawValue == null ? "" : other.RawValue;
             
@@ -100,12 +104,11 @@ namespace synchronizer.Tfs4jira2.Synchronization.Model
         }
 
         /// <summary>
-        /// The list hash goes by reference while Equals compares sequences, so equal values can
-        /// give different hashes.
+        /// The list hash goes by content, matching the sequence comparison in Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return (Value?.GetHashCode() ?? 0) ^ (RawValue?.GetHashCode() ?? 0) ^ HasRawValue.GetHashCode();
+            return unchecked((Value?.Aggregate(17, (h, s) => h * 31 + (s?.GetHashCode() ?? 0)) ?? 0) ^ (RawValue?.GetHashCode() ?? 0) ^ HasRawValue.GetHashCode());
         }
     }
 }
