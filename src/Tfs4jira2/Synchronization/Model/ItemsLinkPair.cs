@@ -31,10 +31,10 @@ namespace synchronizer.Tfs4jira2.Synchronization.Model
             || !link1.JiraIssue2Key.Equals(link2.JiraIssue1Key) && link1.IsLinkDirectionInverted
             );
             
-        private bool WorkItem1IdsNotEqual => WorkItem1IsSet &&
+        private bool WorkItem1IdsNotEqual => link1.TfsWorkItem1Id.IsSome &&
             (
-                !link1.TfsWorkItem1Id.Equals(link2.TfsWorkItem1Id) && !link1.IsLinkDirectionInverted
-            || !link1.TfsWorkItem1Id.Equals(link2.TfsWorkItem2Id) && link1.IsLinkDirectionInverted
+                !link1.TfsWorkItem1Id.Equals(link2.TfsWorkItem1Id) && !link1.IsLinkDirectionInverted && link2.TfsWorkItem1Id.IsSome
+            || !link1.TfsWorkItem1Id.Equals(link2.TfsWorkItem2Id) && link1.IsLinkDirectionInverted && link2.TfsWorkItem2Id.IsSome
             );
             
         private bool WorkItem2IdsNotEqual => WorkItem2IsSet &&
