@@ -1,9 +1,11 @@
+using System.Collections;
 using System.Collections.Specialized;
+using System.Security.Principal;
 using System.Web;
 
 namespace synchronizer.Tests
 {
-    /// <summary>The HTTP context a controller action reads in the tests: the posted form (also unvalidated and as the parameters), an empty query string and session, the response status and MapPath.</summary>
+    /// <summary>The HTTP context a controller action reads in the tests: the posted form (also unvalidated and as the parameters), an empty query string, session and items, no user, the response status and MapPath.</summary>
     internal class Context : HttpContextBase
     {
         private readonly HttpRequestBase request;
@@ -21,6 +23,10 @@ namespace synchronizer.Tests
         public override HttpResponseBase Response => response;
 
         public override HttpServerUtilityBase Server => server;
+
+        public override IPrincipal User { get; set; }
+
+        public override IDictionary Items { get; } = new Hashtable();
 
         public override HttpSessionStateBase Session { get; } = new EmptySession();
 

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Web.Mvc;
 using System.Web.Routing;
+using Microsoft.VisualStudio.Services.WebApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using synchronizer.Controllers;
@@ -32,10 +33,10 @@ namespace synchronizer.Tests.EndToEnd
             jira = standIns.Container.Resolve<IJiraService>();
         }
 
-        /// <summary>A profile between DEMO and Alpha: priorities mapped High 1, Medium 2, Low 3 into TFS, assignees by the user mapping.</summary>
-        private SyncProfile Profile()
+        /// <summary>A profile between DEMO and Alpha, through the object model or, hosted, REST: priorities mapped High 1, Medium 2, Low 3 into TFS, assignees by the user mapping.</summary>
+        private SyncProfile Profile(bool hostedTfs = false)
         {
-            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, false);
+            var profile = standIns.NewProfile("DEMO", StandIns.AlphaProjectId, hostedTfs);
             profile = standIns.Map(profile, "priority", "Microsoft.VSTS.Common.Priority", 2, 2, "High", "1", "Medium", "2", "Low", "3");
             return standIns.Map(profile, "assignee", "System.AssignedTo", 3, 3);
         }
@@ -62,18 +63,21 @@ namespace synchronizer.Tests.EndToEnd
             }
         }
 
-        [Fact]
-        public void IssuesAndWorkItemsFollowEachOtherInATwoWayProfile()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void IssuesAndWorkItemsFollowEachOtherInATwoWayProfile(bool hostedTfs)
         {
-            var profile = Profile();
+            var profile = Profile(hostedTfs);
             var key = standIns.NewIssue("DEMO", "Bug", "Checkout times out", "High");
             standIns.Jira(HttpMethod.Put, "issue/" + key, new { fields = new { assignee = new { name = "jdoe" } } });
 
             Synchronize(profile);
             var item = WorkItem(profile, key);
+            var assignee = item.Fields["System.AssignedTo"];
             Assert.Equal(("Bug", "Checkout times out", 1, "John Doe", "New", key),
                 (item.TypeName, (string)item.Fields["System.Title"], Convert.ToInt32(item.Fields["Microsoft.VSTS.Common.Priority"]),
-                 (string)item.Fields["System.AssignedTo"], item.State, (string)item.Fields["Custom.JiraIssue"]));
+                 (assignee as IdentityRef)?.DisplayName ?? (string)assignee, item.State, (string)item.Fields["Custom.JiraIssue"]));
 
             standIns.Jira(HttpMethod.Post, $"issue/{key}/comment", new { body = "Happens at peak hours" });
             standIns.Attach(key, "trace.log", "timeout after 30 s");

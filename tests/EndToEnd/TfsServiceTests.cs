@@ -6,6 +6,8 @@ using Newtonsoft.Json.Linq;
 using synchronizer.Domain.Entity;
 using synchronizer.Services;
 using synchronizer.Tfs4jira2.Configuration.Services;
+using synchronizer.Tfs4jira2.Synchronization;
+using synchronizer.Tfs4jira2.Synchronization.Sources;
 using Unity;
 using Xunit;
 
@@ -13,8 +15,9 @@ namespace synchronizer.Tests.EndToEnd
 {
     /// <summary>
     /// TfsService against the TFS stand-in (issue 7) through the REST connector (HostedTfs) and the
-    /// SOAP object model: a Jira issue with a comment, an attachment and a link to a synchronized
-    /// issue becomes a work item with all three, and a later change of the issue updates it.
+    /// SOAP object model: a Jira issue with a comment, an attachment and links to two synchronized
+    /// issues becomes a work item with all of them, a link removed in Jira is removed from it, and
+    /// a later change of the issue updates it.
     /// </summary>
     [Collection("StandIns")]
     public class TfsServiceTests
@@ -39,10 +42,12 @@ namespace synchronizer.Tests.EndToEnd
             using (var context = standIns.Context(profile))
             {
                 var target = synchronization.SynchronizeIssue(standIns.NewIssue("DEMO", "Bug", "Printer jams"), context, out _, CancellationToken.None);
+                var secondTarget = synchronization.SynchronizeIssue(standIns.NewIssue("DEMO", "Bug", "Scanner jams"), context, out _, CancellationToken.None);
                 var key = standIns.NewIssue("DEMO", "Bug", "Invoice prints blank");
                 standIns.Jira(HttpMethod.Post, $"issue/{key}/comment", new { body = "Seen on the second printer" });
                 standIns.Attach(key, "invoice.txt", "blank page");
                 standIns.Jira(HttpMethod.Post, "issueLink", new { type = new { name = "Relates" }, inwardIssue = new { key }, outwardIssue = new { key = target.Fields["Custom.JiraIssue"] } });
+                standIns.Jira(HttpMethod.Post, "issueLink", new { type = new { name = "Relates" }, inwardIssue = new { key }, outwardIssue = new { key = secondTarget.Fields["Custom.JiraIssue"] } });
 
                 var created = synchronization.SynchronizeIssue(key, context, out _, CancellationToken.None);
                 var item = context.TfsConnector.GetItemsSource().GetItem(created.Id, CancellationToken.None).Result;
@@ -50,6 +55,14 @@ namespace synchronizer.Tests.EndToEnd
                 Assert.Equal(key, item.Fields["Custom.JiraIssue"]);
                 Assert.Contains(item.CommentCollection, c => c.Text.Contains("Seen on the second printer"));
                 Assert.Equal("invoice.txt", item.AttachmentCollection.Single().Name);
+                Assert.Equal(new[] { target.Id, secondTarget.Id }, item.ItemsLinkCollection.Select(link => link.DestinationItemId).OrderBy(id => id));
+
+                // A link removed in Jira is removed from the work item.
+                var secondLink = standIns.Container.Resolve<IJiraService>().GetIssue(key, profile)["fields"]["issuelinks"]
+                    .Single(link => (string)link["outwardIssue"]["key"] == (string)secondTarget.Fields["Custom.JiraIssue"]);
+                standIns.Jira(HttpMethod.Delete, "issueLink/" + secondLink["id"]);
+                new LinksSynchronizer(context, new JiraSource(context.SynchronizationProfile)).Synchronize(context, key, item, SynchronizationDirection.JiraToTfs, CancellationToken.None).Wait();
+                item = context.TfsConnector.GetItemsSource().GetItem(created.Id, CancellationToken.None).Result;
                 Assert.Equal(target.Id, item.ItemsLinkCollection.Single().DestinationItemId);
 
                 standIns.Jira(HttpMethod.Put, "issue/" + key, new { fields = new { summary = "Invoice prints blank pages" } });

@@ -159,6 +159,10 @@ namespace synchronizer.Tests.Notifications
                 Assert.Contains(profile.Name, configuration);
                 Assert.Equal("INFO started", new StreamReader(zip.Entries.Single(e => e.Name == "synchronizer.log").Open()).ReadToEnd());
             }
+
+            // A request that reaches the action through MVC without a logged-on administrator is refused.
+            Assert.True(new ControllerActionInvoker().InvokeAction(controller.ControllerContext, "ExportSupportPackage"));
+            Assert.Equal(401, controller.ControllerContext.HttpContext.Response.StatusCode);
         }
     }
 }
