@@ -12,7 +12,7 @@ using Xunit;
 
 namespace synchronizer.Tests.EndToEnd
 {
-    /// <summary>JiraService against the Jira stand-in (issue 6), with work items of the TFS stand-in as the source.</summary>
+    /// <summary>JiraService against the Jira stand-in, with work items of the TFS stand-in as the source.</summary>
     [Collection("StandIns")]
     public class JiraServiceTests
     {

@@ -18,7 +18,7 @@ using Xunit;
 namespace synchronizer.Tests.EndToEnd
 {
     /// <summary>
-    /// Synchronization end to end (issue 8): the periodic cycle as the scheduler runs it behind the
+    /// Synchronization end to end: the periodic cycle as the scheduler runs it behind the
     /// licence check, on a two-way profile with type, state, field and user mappings.
     /// </summary>
     [Collection("StandIns")]

@@ -14,7 +14,7 @@ using Xunit;
 namespace synchronizer.Tests.EndToEnd
 {
     /// <summary>
-    /// TfsService against the TFS stand-in (issue 7) through the REST connector (HostedTfs) and the
+    /// TfsService against the TFS stand-in through the REST connector (HostedTfs) and the
     /// SOAP object model: a Jira issue with a comment, an attachment and links to two synchronized
     /// issues becomes a work item with all of them, a link removed in Jira is removed from it, and
     /// a later change of the issue updates it.

@@ -25,7 +25,7 @@ using Status = synchronizer.Tfs4jira2.Models.HealthCheckResult.HealtCheckStatus;
 namespace synchronizer.Tests.Mappings
 {
     /// <summary>
-    /// The mapping APIs of a profile on the stand-ins (issue 12), called on their routes through a
+    /// The mapping APIs of a profile on the stand-ins, called on their routes through a
     /// Web API server configured as the program configures it (WebApiConfig, attribute routes,
     /// controllers from the container), and the health check of the profile.
     /// </summary>
