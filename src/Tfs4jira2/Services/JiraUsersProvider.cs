@@ -214,7 +214,7 @@ namespace synchronizer.Tfs4jira2.Services
             var json = jsonServiceWrapper.GetJson(url, synchronizationProfile.JiraUser, synchronizationProfile.JiraPassword);
             if (json["name"] == null)
             {
-                // on premise does not return username in any user endpoints (GH #289)
+                // on premise does not return username in any user endpoints
                 json["name"] = username;
             }
 
