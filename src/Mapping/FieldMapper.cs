@@ -30,7 +30,7 @@ namespace synchronizer.Mapping
         {
             // Bit 1 of MappingDirection enables writing to the Jira issue; without it the mapping
             // is never used toward Jira, on create or update.
-            if ((fieldMapping.MappingDirection & 1) == 0) { return false; }
+            if ((fieldMapping.MappingDirection & MappingDirection.TfsToJira) == 0) { return false; }
 
             if (forCreate)
             {
@@ -64,7 +64,7 @@ namespace synchronizer.Mapping
             if (!forCreate && (fieldMapping.MappingDirection & 4) != 0) { return false; }
 
             // Bit 2 of MappingDirection enables writing to the TFS work item.
-            if ((fieldMapping.MappingDirection & 2) != 0) { return true; }
+            if ((fieldMapping.MappingDirection & MappingDirection.JiraToTfs) != 0) { return true; }
 
             return false;
         }

@@ -427,9 +427,9 @@ namespace synchronizer.Services
 
             // Direction
             if (!mapping.IsMappableToTfs())
-                mapping.MappingDirection = 1;
+                mapping.MappingDirection = MappingDirection.TfsToJira;
             if (!mapping.IsMappableToJira(jiraFieldMeta))
-                mapping.MappingDirection = 2;
+                mapping.MappingDirection = MappingDirection.JiraToTfs;
             if (mapping.IsMappableOnlyOnCreate(jiraFieldMeta))
                 mapping.MappingDirection |= 4;
 
@@ -495,11 +495,11 @@ namespace synchronizer.Services
                 // "defaultValue", otherwise 2.
                 if (tfsField.Equals("defaultValue"))
                 {
-                    mapping.MappingDirection = 1;
+                    mapping.MappingDirection = MappingDirection.TfsToJira;
                 }
                 else
                 {
-                    mapping.MappingDirection = 2;
+                    mapping.MappingDirection = MappingDirection.JiraToTfs;
                 }
 
                 dbProfile.FieldMappings.Add(mapping);
