@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.VisualStudio.Services.Graph.Client;
 using synchronizer.Connectors.Tfs.Sources.Users;
+using synchronizer.Extensions;
 using synchronizer.Models.Tfs;
 
 namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
@@ -26,6 +27,29 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
             return graphUsers
                     .GroupBy(user => user.DisplayName)
                     .SelectMany(user => user, TransformGraphUserIntoTfsUserIdentities);
+        }
+
+        /// <summary>
+        /// Reads every page of the graph user listing, following the continuation token of each
+        /// page.
+        /// </summary>
+        protected static List<GraphUser> ListAllGraphUsers(GraphHttpClient graphClient, CancellationToken cancellationToken)
+        {
+            var users = new List<GraphUser>();
+            string continuationToken = null;
+            do
+            {
+                var response = graphClient.ListUsersAsync(null, continuationToken, null, cancellationToken).SynchronouslyGetResult();
+                if (response.GraphUsers != null)
+                {
+                    users.AddRange(response.GraphUsers);
+                }
+
+                continuationToken = response.ContinuationToken?.FirstOrDefault();
+            }
+            while (!string.IsNullOrEmpty(continuationToken));
+
+            return users;
         }
 
         private static TfsUserIdentity TransformGraphUserIntoTfsUserIdentities(IGrouping<string, GraphUser> groupOfUsersWithSameDisplayName, GraphUser user)

@@ -69,21 +69,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
         /// </summary>
         private ReadOnlyCollection<GraphUser> PagedGraphUsersFactory()
         {
-            var users = new List<GraphUser>();
-            string continuationToken = null;
-            do
-            {
-                var response = graphClient.ListUsersAsync(continuationToken: continuationToken).SynchronouslyGetResult();
-                if (response.GraphUsers != null)
-                {
-                    users.AddRange(response.GraphUsers);
-                }
-
-                continuationToken = response.ContinuationToken?.FirstOrDefault();
-            }
-            while (!string.IsNullOrEmpty(continuationToken));
-
-            return users.AsReadOnly();
+            return ListAllGraphUsers(graphClient, CancellationToken.None).AsReadOnly();
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using synchronizer.Connectors.Tfs.Sources.Users;
 using synchronizer.Extensions;
@@ -30,18 +29,7 @@ namespace synchronizer.Connectors.Tfs.Rest.Sources.Users
         protected override IEnumerable<TfsUserIdentity> FindAllAllowedUserIdentities(CancellationToken cancellationToken)
         {
             // Every page is read by following the continuation token in each result.
-            GraphHttpClient graphHttpClient = safeVssConnection.GetClient<GraphHttpClient>();
-            List<GraphUser> graphUsers = new List<GraphUser>();
-            string continuationToken = null;
-            do
-            {
-                PagedGraphUsers pagedGraphUsers = graphHttpClient.ListUsersAsync(null, continuationToken, null, cancellationToken)
-                                                                 .SynchronouslyGetResult();
-                graphUsers.AddRange(pagedGraphUsers.GraphUsers);
-                continuationToken = pagedGraphUsers.ContinuationToken?.FirstOrDefault();
-            }
-            while (!string.IsNullOrEmpty(continuationToken));
-            return GetAllowedIdentities(graphUsers);
+            return GetAllowedIdentities(ListAllGraphUsers(safeVssConnection.GetClient<GraphHttpClient>(), cancellationToken));
         }
     }
 }
