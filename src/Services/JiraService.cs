@@ -486,15 +486,11 @@ namespace synchronizer.Services {
                     }
                 }
             }
-            catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
-            {
-                // A missing property is created empty so later saves and reads find it. The caller
-                // then gets an empty list.
-                Log.Debug("Comment mappings do not exist for issue " + issueKey);
-                SaveCommentMappingFor(issueKey, mappings, syncProfile);
-            }
             catch (HttpNotFoundException)
             {
+                // A missing property is created empty so later saves and reads find it. The caller
+                // then gets an empty list. Other failures pass to the caller, so stored pairs are
+                // not overwritten.
                 Log.Debug("Comment mappings do not exist for issue " + issueKey);
                 SaveCommentMappingFor(issueKey, mappings, syncProfile);
             }
