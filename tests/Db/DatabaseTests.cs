@@ -49,6 +49,7 @@ namespace synchronizer.Tests
             };
             profile.JiraPassword = "jira-secret";
             profile.TfsPassword = "tfs-secret";
+            profile.CustomAdPassword = "ad-secret";
             var mapping = new FieldMapping { JiraField = "issuetype", TfsField = "System.WorkItemType", MappingMode = 2 };
             profile.FieldMappings.Add(mapping);
             service.Add(profile);
@@ -73,6 +74,8 @@ namespace synchronizer.Tests
                 Assert.Equal("jira-secret", profile.JiraPassword);
                 Assert.Equal("tfs-secret", profile.TfsPassword);
                 Assert.NotEqual("jira-secret", profile.CipheredJiraPassword);
+                Assert.Equal("ad-secret", profile.CustomAdPassword);
+                Assert.Null(context.Database.SqlQuery<string>("SELECT CustomAdPassword FROM SyncProfiles WHERE Guid = @p0", saved.Guid.ToString()).Single());
                 var mapping = profile.FieldMappings.Single();
                 Assert.True(mapping.IsIssueTypeMapping);
                 Assert.Equal(new[] { "Bug", "User Story" }, mapping.ValueMappings.Select(v => v.TfsValue).OrderBy(v => v));
@@ -112,6 +115,11 @@ namespace synchronizer.Tests
         {
             var service = new SyncProfileService();
             var saved = SaveProfile(service);
+            using (var context = DbContextProvider.GetContext())
+            {
+                // A directory password stored in plain text, as before it was ciphered.
+                context.Database.ExecuteSqlCommand("UPDATE SyncProfiles SET CustomAdPassword = @p0, CipheredCustomAdPassword = NULL WHERE Guid = @p1", "ad-plain", saved.Guid.ToString());
+            }
 
             // Runs the migrations configuration again, as a restart does: nothing to migrate,
             // then Seed with its identity reset on tables that hold rows.
@@ -126,7 +134,9 @@ namespace synchronizer.Tests
                 var maxId = context.ValueMappings.Max(v => v.Id);
                 var next = context.Database.SqlQuery<long>("SELECT seq FROM sqlite_sequence WHERE name = 'ValueMappings'").Single();
                 Assert.Equal(maxId, next);
-                Assert.NotNull(context.Profiles.Single(p => p.Guid == saved.Guid).UserMappingsConfigurationId);
+                var profile = context.Profiles.Single(p => p.Guid == saved.Guid);
+                Assert.NotNull(profile.UserMappingsConfigurationId);
+                Assert.Equal(("ad-plain", (string)null), (profile.CustomAdPassword, profile.ObsoleteCustomAdPassword));
             }
         }
 

@@ -181,8 +181,35 @@ namespace synchronizer.Domain.Entity
         public String CustomAdHost { get; set; }
         [MaxLength(256)]
         public String CustomAdLogin { get; set; }
+
+        /// <summary>
+        /// Still mapped to the CustomAdPassword column so existing rows load; the readable
+        /// password goes through CipheredCustomAdPassword.
+        /// </summary>
         [MaxLength(500)]
-        public String CustomAdPassword { get; set; }
+        [Column("CustomAdPassword")]
+        public String ObsoleteCustomAdPassword { get; set; }
+
+        [MaxLength(800)]
+        public String CipheredCustomAdPassword { get; set; }
+
+        /// <summary>
+        /// Encrypted with the profile Guid like TfsPassword, except that null stays null, so a
+        /// profile without directory credentials still hands none to the directory.
+        /// </summary>
+        [NotMapped]
+        public String CustomAdPassword
+        {
+            get
+            {
+                return CipheredCustomAdPassword == null ? null : DecryptPassword(CipheredCustomAdPassword);
+            }
+            set
+            {
+                CipheredCustomAdPassword = value == null ? null : CryptPassword(value);
+            }
+        }
+
         [MaxLength(500)]
         public String CustomAdIdentityType { get; set; }
 

@@ -59,6 +59,13 @@ namespace synchronizer.Db.Firebird.Migrations
                 syncProfile.ObsoleteTfsPassword = null;
             });
 
+            context.Profiles.Where(syncProfile => syncProfile.CipheredCustomAdPassword == null && syncProfile.ObsoleteCustomAdPassword != null).ToList().ForEach(syncProfile =>
+            {
+                Log.Debug($"Updating directory password for profile: {syncProfile.Name}");
+                syncProfile.CustomAdPassword = syncProfile.ObsoleteCustomAdPassword;
+                syncProfile.ObsoleteCustomAdPassword = null;
+            });
+
             context.Repositories.Where(repository => string.IsNullOrEmpty(repository.CipheredPassword)).ToList().ForEach(repository =>
             {
                 Log.Debug($"Updating repository ({repository.DisplayName}) password");

@@ -94,6 +94,15 @@ namespace synchronizer.Db.SQLCE.Migrations
                     syncProfile.ObsoleteTfsPassword = null;
                 });
 
+            context.Profiles.Where(syncProfile => syncProfile.CipheredCustomAdPassword == null && syncProfile.ObsoleteCustomAdPassword != null)
+                .ToList()
+                .ForEach(syncProfile =>
+                {
+                    Log.Debug($"Updating directory password for profile: {syncProfile.Name}");
+                    syncProfile.CustomAdPassword = syncProfile.ObsoleteCustomAdPassword;
+                    syncProfile.ObsoleteCustomAdPassword = null;
+                });
+
             context.Repositories.Where(repository => string.IsNullOrEmpty(repository.CipheredPassword))
                 .ToList()
                 .ForEach(repository =>
@@ -103,7 +112,7 @@ namespace synchronizer.Db.SQLCE.Migrations
                     repository.ObsoletePassword = null;
                 });
 
-            // One SaveChanges commits all three groups together.
+            // One SaveChanges commits all four groups together.
             context.SaveChanges();
         }
 
