@@ -723,17 +723,20 @@ namespace synchronizer.Controllers
 			var collection = Request.Form["collection"];
 			var url = Request.Form["url"];
 
-			var projectsSource =
-				TfsProjectsSourceFactory.CreateProjectsSource(
-					new TfsCredentials(hostedTfs, url, user, domain ?? string.Empty, pwd ?? string.Empty, collection));
+			return MaybeRun(new[] { "url", "collection", "user" }, () =>
+			{
+				var projectsSource =
+					TfsProjectsSourceFactory.CreateProjectsSource(
+						new TfsCredentials(hostedTfs, url, user, domain ?? string.Empty, pwd ?? string.Empty, collection));
 
-			var tfsInstanceProjects =
-				projectsSource.GetProjects().Select(project => new KeyValuePair<string, string>(project.Id, project.Name));
+				var tfsInstanceProjects =
+					projectsSource.GetProjects().Select(project => new KeyValuePair<string, string>(project.Id, project.Name));
 
-			return MaybeRun(new[] { "url", "collection", "user" }, () => new
+				return new
 				{
 					projects = tfsInstanceProjects
-				});
+				};
+			});
 		}
 
 		[CustomAuthorizeForJson]

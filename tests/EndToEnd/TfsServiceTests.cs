@@ -1,8 +1,12 @@
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using System.Web.Mvc;
+using System.Web.Routing;
 using Newtonsoft.Json.Linq;
+using synchronizer.Controllers;
 using synchronizer.Domain.Entity;
 using synchronizer.Services;
 using synchronizer.Tfs4jira2.Configuration.Services;
@@ -17,7 +21,8 @@ namespace synchronizer.Tests.EndToEnd
     /// TfsService against the TFS stand-in through the REST connector (HostedTfs) and the
     /// SOAP object model: a Jira issue with a comment, an attachment and links to two synchronized
     /// issues becomes a work item with all of them, a link removed in Jira is removed from it, and
-    /// a later change of the issue updates it.
+    /// a later change of the issue updates it. The projects of a collection as the profile page
+    /// lists them.
     /// </summary>
     [Collection("StandIns")]
     public class TfsServiceTests
@@ -71,6 +76,27 @@ namespace synchronizer.Tests.EndToEnd
                 Assert.Equal("Invoice prints blank pages", item.Fields["System.Title"]);
                 Assert.True(item.Revision > created.Revision);
             }
+        }
+
+        [Fact]
+        public void TheProjectsOfACollectionAreListedAndAWrongPasswordIsAnError()
+        {
+            JObject Projects(string password)
+            {
+                var tfs = standIns.Container.Resolve<TfsController>();
+                var form = new NameValueCollection
+                {
+                    { "hostedtfs", "false" }, { "url", standIns.TfsUrl }, { "user", "admin" }, { "domain", "FABRIKAM" },
+                    { "password", password }, { "collection", StandIns.TfsCollectionId }
+                };
+                tfs.ControllerContext = new ControllerContext(new Context(form), new RouteData(), tfs);
+                return JObject.FromObject(tfs.GetTfsProjects().Data);
+            }
+
+            Assert.Contains("Alpha", Projects("admin")["data"]["projects"].Select(project => (string)project["Value"]));
+            var refused = Projects("wrong");
+            Assert.False((bool)refused["success"]);
+            Assert.NotEmpty((string)refused["error"]);
         }
     }
 }
