@@ -106,8 +106,8 @@ namespace synchronizer.Tfs4jira2.Synchronization.Initial
 					return stories;
 				}
 
-				// A filter can only swap JiraToTfs and TfsToJira. It never turns a direction into
-				// Unknown, and it leaves Unknown unchanged.
+				// A filter can only swap JiraToTfs and TfsToJira, or turn a direction into Unknown
+				// where the swapped one is not enabled for the profile. It leaves Unknown unchanged.
 				direction = GetSynchronizationDirectionBasingOnFilters(direction, issue, workItem, context.SyncProfile);
 
 				if (direction == SynchronizationDirection.JiraToTfs)
@@ -174,12 +174,12 @@ namespace synchronizer.Tfs4jira2.Synchronization.Initial
 					{
 						var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(syncProfile);
 						var anyJiraIssueToSync = filterService.FilterIssues(syncProfile, jiraFieldsMeta, new List<JToken> { issue }).Any();
-						return !anyJiraIssueToSync ? SynchronizationDirection.TfsToJira : SynchronizationDirection.JiraToTfs;
+						return !anyJiraIssueToSync ? ((syncProfile.SyncDirection & 1) == 0 ? SynchronizationDirection.Unknown : SynchronizationDirection.TfsToJira) : SynchronizationDirection.JiraToTfs;
 					}
 				case SynchronizationDirection.TfsToJira:
 					{
 						var anyTfsWorkItemToSync = filterService.FilterWorkItems(syncProfile, new List<IItem> { workItem }).Any();
-						return !anyTfsWorkItemToSync ? SynchronizationDirection.JiraToTfs : SynchronizationDirection.TfsToJira;
+						return !anyTfsWorkItemToSync ? ((syncProfile.SyncDirection & 2) == 0 ? SynchronizationDirection.Unknown : SynchronizationDirection.JiraToTfs) : SynchronizationDirection.TfsToJira;
 					}
 				default:
 					return direction;
