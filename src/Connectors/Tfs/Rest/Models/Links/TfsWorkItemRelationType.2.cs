@@ -24,11 +24,13 @@ namespace synchronizer.Connectors.Tfs.Rest.Models.Links
                                  "network".Equals(workItemRelationType.Attributes["topology"]);
             
             EndName = workItemRelationType.Name;
-            // The suffix is assumed to be present. For example,
-            // "System.LinkTypes.Hierarchy-Forward" becomes "System.LinkTypes.Hierarchy", but a
-            // Related type with no suffix would lose its last eight characters.
-            ReferenceName = workItemRelationType.ReferenceName.Substring(0,
-                workItemRelationType.ReferenceName.Length - (IsForward ? "-Forward" : "-Reverse").Length);
+            // The suffix is cut only where present. For example,
+            // "System.LinkTypes.Hierarchy-Forward" becomes "System.LinkTypes.Hierarchy", and a
+            // Related type with no suffix keeps its name.
+            var suffix = IsForward ? "-Forward" : "-Reverse";
+            ReferenceName = workItemRelationType.ReferenceName.EndsWith(suffix)
+                ? workItemRelationType.ReferenceName.Substring(0, workItemRelationType.ReferenceName.Length - suffix.Length)
+                : workItemRelationType.ReferenceName;
         }
     }
 }
